@@ -81,7 +81,7 @@ public partial class MainWindow
                 // treated as no ports.
                 foreach (int port in row.Ports ?? [])
                 {
-                    var result = await LatencyProbe.MeasureAsync(settings.ServerHost, port, 1);
+                    var result = await LatencyProbe.MeasureAsync(settings.ServerHost, port, 1, CancellationToken.None);
                     if (result.MedianMs is double value) ping = ping.HasValue ? Math.Min(ping.Value, value) : value;
                 }
                 // A TCP answer is shown as available even when the API flag says otherwise; the

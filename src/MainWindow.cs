@@ -317,6 +317,50 @@ public partial class MainWindow : Window
 
     private static string DescribeUpdateError(Exception error) => error is HttpRequestException request ? request.StatusCode == HttpStatusCode.NotFound ? "No se encontró el manifiesto de actualización (404)." : "No se pudo conectar al servidor de actualizaciones. Reintenta." : error.Message;
 
+    /// <summary>
+    /// One run at a time: a call while another runs returns at once. The service runs off the UI
+    /// thread while a timer shows its newest progress; a failure turns Play into a retry with the
+    /// same arguments, and a cancellation on close ends quietly.
+    /// </summary>
+    private async Task RefreshUpdates(bool? classic = null, bool both = false)
+    {
+        if (!await updateGate.WaitAsync(0)) return;
+        var selected = classic ?? Classic.IsChecked == true;
+        var cancellation = updateCancellation = new System.Threading.CancellationTokenSource();
+        var progress = new LatestProgress();
+        var poll = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(ProgressRefreshMilliseconds) };
+        poll.Tick += (_, _) => { if (progress.Take() is { } latest) ApplyUpdateProgress(latest); };
+        Play.IsEnabled = false;
+        poll.Start();
+        try
+        {
+            var service = new UpdateService(http, root, EnsureClientClosed);
+            string manifestUrl = settings.ManifestUrl;
+            var text = await Task.Run(() => service.RunAsync(manifestUrl, selected, progress, cancellation.Token, both));
+            poll.Stop();
+            ApplyUpdateProgress(new(text, 100));
+            ready = true;
+            failedUpdate = null;
+            ShowInstalledClients();
+            RefreshPlayLabel(reset: true);
+        }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
+        catch (Exception error)
+        {
+            poll.Stop();
+            failedUpdate = (selected, both);
+            UpdateBar.IsIndeterminate = false;
+            UpdateStatus.Text = DescribeUpdateError(error);
+            Play.Content = "REINTENTAR";
+        }
+        finally
+        {
+            poll.Stop();
+            Play.IsEnabled = true;
+            updateGate.Release();
+        }
+    }
+
     private async void PlayClick(object sender, RoutedEventArgs e)
     {
         // A pending failed update turns Play into a retry with the same arguments.

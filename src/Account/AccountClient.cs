@@ -38,6 +38,16 @@ public sealed class AccountClient : IDisposable
             ?? throw new IOException("Respuesta de sesión inválida.");
     }
 
+    /// <summary>
+    /// Registers the account, then signs in with the same name and password without remembering
+    /// the session.
+    /// </summary>
+    public async Task<LauncherSession> CreateAccount(string name, string email, string password)
+    {
+        await Register(name, password, email);
+        return await Login(name, password, false);
+    }
+
     public async Task<bool> Validate(LauncherSession session)
     {
         // A session already past its expiry is rejected locally without a network call.

@@ -1,10 +1,32 @@
+using System.IO;
 using System.Net;
+using System.Net.Http;
 
 namespace BelraRex.Core;
 
 public sealed class BundleDownload(HttpClient http,string root)
 {
     private const int MaximumAttempts=3,BufferBytes=128*1024;
+
+    /// <summary>
+    /// Returns the path of the verified ZIP. It is kept in .launcher-bundles, which
+    /// UpdateTransaction.Prepare does not wipe, under the bundle's hash, so an interrupted download
+    /// resumes on the next run.
+    /// </summary>
+    public async Task<string> Fetch(Uri manifest,UpdateBundle bundle,Action<long> progress,CancellationToken cancellation)
+    {
+        var uri=UpdatePaths.WithVersion(UpdatePaths.DownloadUri(manifest,bundle.Url),bundle.Sha256);
+        var folder=Path.Combine(root,".launcher-bundles");Directory.CreateDirectory(folder);
+        var path=Path.Combine(folder,bundle.Sha256.ToLowerInvariant()+".zip");
+        for(var attempt=1;;attempt++)
+        {
+            // A file already at full size is not asked for again; the hash check below decides.
+            try{if(!File.Exists(path)||new FileInfo(path).Length<bundle.Size)await Append(uri,path,bundle.Size,progress,cancellation);break;}
+            catch(Exception error) when((error is IOException or HttpRequestException)&&attempt<MaximumAttempts){}
+        }
+        if(!await UpdateService.Matches(path,new UpdateFile{Path=bundle.Url,Size=bundle.Size,Sha256=bundle.Sha256},cancellation)){File.Delete(path);throw new InvalidDataException("El ZIP descargado no pasó la verificación SHA-256.");}
+        return path;
+    }
 
     private async Task Append(Uri uri,string path,long size,Action<long> progress,CancellationToken cancellation)
     {

@@ -1,3 +1,4 @@
+using System.IO;
 namespace BelraRex.Core;
 
 public static class UpdatePaths

@@ -23,6 +23,7 @@ public sealed partial class UpdateService
     private const int MaximumManifestBytes = 8 * 1024 * 1024;
     private const int BufferBytes = 128 * 1024;
     private const int MaximumFiles = 100_000;
+    private const int MaximumDownloadAttempts = 3;
     /// <summary>
     /// Caps the parallel loop for individual files; bundles are fetched one at a time before that
     /// loop.
@@ -345,6 +346,33 @@ public sealed partial class UpdateService
             (path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferBytes, true);
         var hash = await SHA256.HashDataAsync(stream, cancellation);
         return Convert.ToHexString(hash).Equals(file.Sha256, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// Network and I/O failures are retried after the partial destination is deleted, since
+    /// DownloadOnce creates it with CreateNew; cancellation and a hash mismatch are not retried.
+    /// </summary>
+    private async Task Download
+        (
+            UpdateFile file,
+            Uri uri,
+            string destination,
+            Action<long> report,
+            CancellationToken cancellation
+        )
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                await DownloadOnce(file, uri, destination, report, cancellation);
+                return;
+            }
+            catch (Exception error) when ((error is HttpRequestException or IOException) && attempt < MaximumDownloadAttempts && !cancellation.IsCancellationRequested)
+            {
+                File.Delete(destination);
+            }
+        }
     }
 
     private async Task DownloadOnce

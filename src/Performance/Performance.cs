@@ -7,7 +7,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using static BelraRex.Native.Logic;
 
 namespace BelraRex.Performance;
 
@@ -160,7 +159,7 @@ public sealed record RegistryChange(string Option, bool Machine, string Path, st
         // and name pass, plus per-executable GPU preferences under the current user with a fully
         // qualified .exe name; anything else, such as a tampered backup, throws before any read or
         // write.
-        var known = SystemBoost.RegistryTargets().Any(target => target.Option == Option && target.Machine == Machine && target.Path == Path && target.Name == Name);
+        var known = SystemBoost.RegistryTargets([]).Any(target => target.Option == Option && target.Machine == Machine && target.Path == Path && target.Name == Name);
         var gpu = Option == "gpu" && !Machine && Path == @"Software\Microsoft\DirectX\UserGpuPreferences" && System.IO.Path.IsPathFullyQualified(Name) && Name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
         if (!known && !gpu) throw new InvalidOperationException("El respaldo contiene una opción no permitida.");
         if (Kind is not (RegistryValueKind.String or RegistryValueKind.DWord) || (Value?.Length ?? 0) > 4096) throw new InvalidOperationException("Valor de respaldo no válido.");

@@ -1,4 +1,5 @@
 using BelraRex.Account;
+using System.Net.Http;
 
 using System.Windows;
 using System.Windows.Controls;
@@ -110,7 +111,7 @@ public partial class AccountWindow : Window
         {
             Session = registering
                 ? await accounts.CreateAccount(LoginName.Text, Email.Text, Password.Password)
-                : await accounts.Login(LoginName.Text, Password.Password);
+                : await accounts.Login(LoginName.Text, Password.Password, RememberSession.IsChecked == true);
             // A new account only sets Registered; the remember box is ignored and any saved
             // session is left untouched.
             if (registering) Registered = true;

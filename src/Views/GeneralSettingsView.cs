@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -20,7 +21,7 @@ public sealed class GeneralSettingsView : ScrollViewer
     /// One shared RAM readout reused across rebuilds, so it is detached from its old parent in
     /// Configure before being added again.
     /// </summary>
-    private readonly TextBlock hardware = RamBoostView.Label();
+    private readonly TextBlock hardware = RamBoostView.Label("");
     /// <summary>
     /// Polls only while the view is loaded; the timer starts on Loaded and stops on Unloaded.
     /// </summary>
