@@ -45,6 +45,28 @@ public sealed class NetworkAnalyzerView : Grid {
 	    private BelraRex.Performance.StabilityTest.Report? stabilityReport;
 	    public string ServerHost{get;set;}="";
 	    public int ServerPort{get;set;}
+
+    public NetworkAnalyzerView(){
+        health=Text("Midiendo…",22);metrics=Text("",14);summary=Text("",13);ip=Text("",14);adapterLabel=Text("",14);toolSummary=Text("Prueba seleccionada: MTR",14);toolOutput=Text("",14);scanOutput=Text("Sin escaneo todavía.",14);drawerText=Text("",14);
+        // Draw plots from y 32 to 245 and puts the time labels at 259, so 280 px holds them; the
+        // width follows the chart's card.
+        chart=new Canvas{Height=280};
+        regions=new ComboBox{ItemsSource=AwsRegion.All(),SelectedIndex=0};StyleCombo(regions);regions.SelectionChanged+=(_,_)=>ResetTarget();
+        // Indices 0, 1 and 2 are the 1, 5 and 15 minutes that VisibleSamples and Draw read.
+        range=new ComboBox{ItemsSource=new[]{"Último minuto","Últimos 5 minutos","Últimos 15 minutos"},SelectedIndex=0,Width=200};StyleCombo(range);range.SelectionChanged+=(_,_)=>Draw();
+        host=new TextBox{Width=220,Padding=new(12),Margin=new(4),ToolTip="Host o IP"};amount=new TextBox{Text="10",Width=70,TextAlignment=TextAlignment.Center,Padding=new(12),Margin=new(4),ToolTip="Sondas: 1 a 20"};
+        timer=new(){Interval=TimeSpan.FromSeconds(new GeneralPreferences().ProbeSeconds)};
+        shade=new Border{Background=Brush("#AA000000"),Visibility=Visibility.Collapsed};drawer=new Border{Width=620,HorizontalAlignment=HorizontalAlignment.Right,Background=Brush("#111317"),Visibility=Visibility.Collapsed,Padding=new(28)};
+        monitor=new();scanner=new();games=new();tools=new();
+        BuildMonitor();BuildScanner();BuildGames();BuildStability();BuildTools();
+        var buttons=new StackPanel{Orientation=Orientation.Horizontal};
+        foreach(var (title,page) in new[]{("Monitor",monitor),("Diagnóstico",scanner),("Juegos",games),("Herramientas",tools)}){var button=Button(title);button.Click+=(_,_)=>Show(page);buttons.Children.Add(button);}
+        var logs=Button("Registros");logs.Click+=(_,_)=>OpenLogs();buttons.Children.Add(logs);ip.Margin=new(16,0,0,0);buttons.Children.Add(ip);
+        pages=new StackPanel{Margin=new(30,0,30,24),Children={buttons,monitor,scanner,games,tools}};Show(monitor);
+        Children.Add(new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Content=pages});Children.Add(shade);Children.Add(drawer);
+        // Probes run only while the page is on screen; the first showing starts the session.
+        IsVisibleChanged+=(_,_)=>{running=IsVisible;if(running&&!started){began=DateTime.Now;Start();}};
+    }
     void Show(StackPanel chosen) => new[]{monitor,scanner,games,tools}.ToList().ForEach(c=>c.Visibility=c==chosen?Visibility.Visible:Visibility.Collapsed);
 
     void BuildMonitor(){
