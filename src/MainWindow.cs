@@ -481,12 +481,13 @@ public partial class MainWindow : Window
     {
         // ShowPanel is reachable from Checked events raised during InitializeComponent, before
         // every panel field is set.
-        if (TrafficPanel is null || BoostPanel is null || HomePanel is null || ClientPanel is null || VpnPanel is null || NetworkPanel is null || SettingsPanel is null || PerformancePanel is null) return;
+        if (TrafficPanel is null || MonitorPanel is null || BoostPanel is null || HomePanel is null || ClientPanel is null || VpnPanel is null || NetworkPanel is null || SettingsPanel is null || PerformancePanel is null) return;
         HomePanel.Visibility = NavHome.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         ClientPanel.Visibility = NavClient.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         NetworkPanel.Visibility = NavNetwork.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         VpnPanel.Visibility = NavVpn.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         TrafficPanel.Visibility = NavTraffic.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+        MonitorPanel.Visibility = NavMonitor.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         SettingsPanel.Visibility = NavSettings.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         NetworkWorkbench.ServerHost = settings.ServerHost;
         NetworkWorkbench.ServerPort = settings.ServerPort;
