@@ -158,9 +158,12 @@ public partial class MainWindow
         // StartProfileRefresh is idempotent, so calling SetAccount again does not add a second
         // timer.
         StartProfileRefresh();
-        if (goal == "client") NavClient.IsChecked = true;
+        if (goal == "play") NavClient.IsChecked = true;
+        else if (goal == "ram") NavBoost.IsChecked = true;
         else if (goal == "network") NavNetwork.IsChecked = true;
-        else if (goal == "performance") NavPerformance.IsChecked = true;
+        else if (goal == "traffic") NavTraffic.IsChecked = true;
+        else if (goal == "monitor") NavMonitor.IsChecked = true;
+        else if (goal == "home") NavHome.IsChecked = true;
     }
 
     /// <summary>
