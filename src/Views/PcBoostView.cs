@@ -105,6 +105,7 @@ public sealed class PcBoostView : ScrollViewer
             await SystemBoost.Apply(new HashSet<string>(), Executables); options.ForEach(o => o.Selected = false);
             return "Ajustes anteriores restaurados.";
         });
+        panel.Children.Add(new WindowsEffectsView());
     }
 
     /// <summary>
