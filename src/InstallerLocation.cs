@@ -43,6 +43,7 @@ public static class InstallerLocation
         // Skipped when already running from the target, where copying a file onto itself would
         // fail.
         if (!string.Equals(Path.GetFullPath(Environment.ProcessPath!), target, StringComparison.OrdinalIgnoreCase)) File.Copy(Environment.ProcessPath!, target, true);
+        DesktopShortcut.Create(root);
         var settings = LauncherSettings.Load(root);
         // Writes settings only if missing, so an existing launcher.json is never overwritten.
         if (!File.Exists(Path.Combine(root, "launcher.json"))) settings.Save(root);
