@@ -127,6 +127,10 @@ public partial class AccountWindow : Window
         {
             ErrorMessage.Text = "No se pudo conectar con el servidor. Revisa tu conexión.";
         }
+        catch (InvalidOperationException ex)
+        {
+            ErrorMessage.Text = ex.Message;
+        }
         finally { Submit.IsEnabled = true; }
     }
 }
