@@ -110,7 +110,7 @@ public partial class MainWindow
 
     private void ConnectCounterStrike(object sender, RoutedEventArgs e)
     {
-        try { Process.Start(new ProcessStartInfo("steam://connect/203.0.113.10:27015") { UseShellExecute = true }); }
+        try { Process.Start(new ProcessStartInfo($"steam://connect/{settings.ServerHost}:27015") { UseShellExecute = true }); }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { System.Windows.MessageBox.Show(this, "Necesitas Steam y Counter-Strike instalados para conectar desde este botón.", "Syriren Project"); }
     }
 
@@ -124,7 +124,7 @@ public partial class MainWindow
         queryingCounterStrike = true;
         try
         {
-            var result = await CounterStrikeQuery.Read("203.0.113.10", 27015, CancellationToken.None);
+            var result = await CounterStrikeQuery.Read(settings.ServerHost, 27015, CancellationToken.None);
             string sidebar = result is null ? "Sin respuesta A2S" : $"Disponible · {result.Milliseconds:0} ms";
             CounterStrikeStatus.Text = result is null ? sidebar : sidebar + "\n" + result.Name;
             counterStrikeSidebar.Inlines.Clear();
