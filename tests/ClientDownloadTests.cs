@@ -45,11 +45,13 @@ public class ClientDownloadTests
         Assert.StartsWith("Cliente al día", await update.RunAsync(servers.ManifestUrl, false, new Steps(), CancellationToken.None));
     }
 
-    [Fact]
-    public async Task InterruptedBundleResumesAndInstalls()
+    /// <summary>
+    /// A stored ZIP of random bytes is barely larger than the file, so Select takes it; the file
+    /// itself is not in the patch folder, so only the bundle can bring it. Returns the content and
+    /// where BundleDownload keeps the archive.
+    /// </summary>
+    private (byte[] Content, byte[] Archive, string Kept) PublishBundle()
     {
-        // A stored ZIP of random bytes is barely larger than the file, so Select takes it; the file
-        // itself is not in the patch folder, so only the bundle can bring it.
         var content = RandomNumberGenerator.GetBytes(256 * 1024);
         using (var zip = ZipFile.Open(Path.Combine(patch, "client.zip"), ZipArchiveMode.Create))
         using (var entry = zip.CreateEntry("data/c.bin", CompressionLevel.NoCompression).Open())
@@ -61,9 +63,16 @@ public class ClientDownloadTests
             Files = [new() { Path = "data/c.bin", Size = content.Length, Sha256 = Sha(content) }],
             Bundles = [new() { Url = "client.zip", Size = archive.Length, Sha256 = Sha(archive), Files = ["data/c.bin"] }],
         });
-        // The first half, as an interrupted run leaves it.
         Directory.CreateDirectory(Path.Combine(root, ".launcher-bundles"));
-        File.WriteAllBytes(Path.Combine(root, ".launcher-bundles", Sha(archive).ToLowerInvariant() + ".zip"), archive[..(archive.Length / 2)]);
+        return (content, archive, Path.Combine(root, ".launcher-bundles", Sha(archive).ToLowerInvariant() + ".zip"));
+    }
+
+    [Fact]
+    public async Task InterruptedBundleResumesAndInstalls()
+    {
+        var (content, archive, kept) = PublishBundle();
+        // The first half, as an interrupted run leaves it.
+        File.WriteAllBytes(kept, archive[..(archive.Length / 2)]);
         await using var servers = await Servers();
         using var http = new HttpClient();
         var steps = new Steps();
@@ -72,6 +81,24 @@ public class ClientDownloadTests
         Assert.Equal(content, File.ReadAllBytes(Path.Combine(root, "data", "c.bin")));
         // The ZIP download went on from the half on disk (answered 206); a fresh start shows 20%.
         Assert.True(steps.First(s => s.Message.StartsWith("Descargando ZIP")).Percent > 50);
+    }
+
+    [Fact]
+    public async Task DamagedFullSizeBundleIsDroppedAndFetchedAnew()
+    {
+        var (content, archive, kept) = PublishBundle();
+        // Already at full size, so it is not asked for again, but its hash is wrong.
+        File.WriteAllBytes(kept, new byte[archive.Length]);
+        await using var servers = await Servers();
+        using var http = new HttpClient();
+        var update = new UpdateService(http, root, () => { });
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => update.RunAsync(servers.ManifestUrl, false, new Steps(), CancellationToken.None));
+        Assert.False(File.Exists(kept));
+        Assert.StartsWith("Actualización completa", await update.RunAsync(servers.ManifestUrl, false, new Steps(), CancellationToken.None));
+        Assert.Equal(content, File.ReadAllBytes(Path.Combine(root, "data", "c.bin")));
+        // Archives are deleted once the commit succeeded.
+        Assert.False(File.Exists(kept));
     }
 
     [Fact]
