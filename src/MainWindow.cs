@@ -337,7 +337,6 @@ public partial class MainWindow : Window
             var service = new UpdateService(http, root, EnsureClientClosed);
             string manifestUrl = settings.ManifestUrl;
             var text = await Task.Run(() => service.RunAsync(manifestUrl, selected, progress, cancellation.Token, both));
-            poll.Stop();
             ApplyUpdateProgress(new(text, 100));
             ready = true;
             failedUpdate = null;
@@ -347,7 +346,6 @@ public partial class MainWindow : Window
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
         catch (Exception error)
         {
-            poll.Stop();
             failedUpdate = (selected, both);
             UpdateBar.IsIndeterminate = false;
             UpdateStatus.Text = DescribeUpdateError(error);

@@ -60,7 +60,7 @@ public static class BoostPowerPlan
 
     private static async Task<Guid> ActiveScheme()
     {
-        var match = Regex.Match(await WindowsCommand.ReadPowerShell(@"& ($env:SystemRoot+'\System32\powercfg.exe') /getactivescheme"), "[a-fA-F0-9]{8}-(?:[a-fA-F0-9]{4}-){3}[a-fA-F0-9]{12}");
+        var match = Regex.Match(await PowerProfile.Run("/getactivescheme"), "[a-fA-F0-9]{8}-(?:[a-fA-F0-9]{4}-){3}[a-fA-F0-9]{12}");
         if (!match.Success) throw new IOException("No se pudo identificar el plan de energía actual.");
         return Guid.Parse(match.Value);
     }

@@ -106,7 +106,7 @@ public static class PowerProfile
         // The backup is deleted only after powercfg succeeds, so a failed restore can be retried.
         File.Delete(Backup);
     }
-    private static async Task<string> Run(string arguments)
+    internal static async Task<string> Run(string arguments)
     {
         var start = new ProcessStartInfo("powercfg.exe", arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         using var process = Process.Start(start) ?? throw new IOException("No se pudo abrir powercfg.");
