@@ -27,6 +27,14 @@ public class PcBoostTests
     }
 
     [Fact]
+    public void MachineScriptLeavesAnExistingKeyAlone()
+    {
+        // New-Item -Force on an existing registry key empties it, so it may only run when the key is missing.
+        var script = SystemBoost.RegistryTargets([]).First(target => target.Option == "sysmain").Script();
+        Assert.Matches(@"^if\(-not\(Test-Path '[^']+'\)\)\{New-Item [^}]+\}; New-ItemProperty ", script);
+    }
+
+    [Fact]
     public void LoadRefusesATamperedBackup()
     {
         Directory.CreateDirectory(BoostPreferences.DirectoryPath);

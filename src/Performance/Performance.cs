@@ -149,9 +149,9 @@ public sealed record RegistryChange(string Option, bool Machine, string Path, st
         var name = WindowsCommand.Quote(Name);
         if (Value is null) return $"if(Test-Path {key}){{Remove-ItemProperty -LiteralPath {key} -Name {name} -ErrorAction SilentlyContinue}}";
         var value = Kind == RegistryValueKind.DWord ? int.Parse(Value, System.Globalization.CultureInfo.InvariantCulture).ToString(System.Globalization.CultureInfo.InvariantCulture) : WindowsCommand.Quote(Value);
-        // New-Item with -Force makes the key path, including missing parents, before the property
-        // is set.
-        return $"New-Item -Path {key} -Force|Out-Null; New-ItemProperty -LiteralPath {key} -Name {name} -PropertyType {Kind} -Value {value} -Force|Out-Null";
+        // A missing key is made with New-Item -Force, including missing parents, before the property
+        // is set; an existing key is left alone, as New-Item -Force would empty it.
+        return $"if(-not(Test-Path {key})){{New-Item -Path {key} -Force|Out-Null}}; New-ItemProperty -LiteralPath {key} -Name {name} -PropertyType {Kind} -Value {value} -Force|Out-Null";
     }
     public void Validate()
     {
