@@ -20,6 +20,10 @@ public class TrafficLimiterTests
     }
 
     [Fact]
+    public void QuoteDoublesEveryQuoteThatEndsAPowerShellString() =>
+        Assert.Equal("'C:\\O''Brien \u2018\u2018x\u2019\u2019 \u201A\u201Ay\u201B\u201B.exe'", WindowsCommand.Quote("C:\\O'Brien \u2018x\u2019 \u201Ay\u201B.exe"));
+
+    [Fact]
     public void PolicyNameIsOneForTwoSpellingsAndRemoveScriptTakesOnlyThatForm()
     {
         var name = TrafficLimiter.PolicyName("/opt/Apps/Chat.exe");

@@ -129,7 +129,11 @@ public static class WindowsCommand
         }
     }
 
-    public static string Quote(string value) => "'" + value.Replace("'", "''") + "'";
+    /// <summary>
+    /// PowerShell also ends a single-quoted string at the typographic quotes ‘ ’ ‚ ‛, so each of
+    /// them is doubled like the ASCII one.
+    /// </summary>
+    public static string Quote(string value) => "'" + Regex.Replace(value, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
     /// <summary>
     /// EncodedCommand expects Base64 of UTF-16LE, which avoids quoting problems on the command
     /// line.
