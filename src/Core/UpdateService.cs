@@ -120,6 +120,7 @@ public sealed partial class UpdateService
                 cancellation
             );
             foreach (var item in extracted) downloads.Add(item);
+            completed += extracted.Sum(e => e.File.Size);
             var done = extracted.Select(e => e.File.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Whatever a bundle delivered is dropped from the list, so the parallel loop downloads
             // only what is left.
