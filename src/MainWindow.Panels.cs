@@ -24,6 +24,7 @@ public partial class MainWindow
             using var api = new AccountClient(settings.AccountsApiUrl);
             profile = await api.Profile(accountSession);
             VipStatus.Text = profile.Status;
+            VipStatus.ToolTip = null;
             VipStatus.Foreground = new SolidColorBrush(profile.VipTier > 0 ? Color.FromRgb(231, 190, 92) : Color.FromRgb(135, 192, 175));
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException)
