@@ -225,11 +225,11 @@ public sealed class DnsBoostView : StackPanel
     {
         if (busy) return;
         busy = true;
-        button.IsEnabled = false;
+        button.IsEnabled = adapters.IsEnabled = false;
         // The status stays visible with the error text when the action throws.
         try { status.Visibility = Visibility.Visible; status.Text = "Procesando…"; status.Text = await action(); status.Visibility = string.IsNullOrWhiteSpace(status.Text) ? Visibility.Collapsed : Visibility.Visible; }
         catch (Exception e) { status.Text = "No se completó: " + e.Message; }
-        finally { busy = false; button.IsEnabled = true; }
+        finally { busy = false; button.IsEnabled = adapters.IsEnabled = true; }
     }
 
     private static Border Card(UIElement content) => new()
