@@ -145,7 +145,7 @@ public sealed class PcBoostView : ScrollViewer
         tabs.Items.Add(new TabItem
         {
             Header = title, Content = panel, Foreground = Brush("#8E99A8"),
-            Template = Parse(@"<ControlTemplate xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation"" xmlns:x=""http://schemas.microsoft.com/winfx/2006/xaml"" TargetType=""TabItem""><Border x:Name=""tab"" Background=""#0D0F12"" Padding=""22,14"" CornerRadius=""6,6,0,0""><ContentPresenter ContentSource=""Header"" TextElement.Foreground=""{TemplateBinding Foreground}""/></Border><ControlTemplate.Triggers><Trigger Property=""IsSelected"" Value=""True""><Setter TargetName=""tab"" Property=""Background"" Value=""#171A1F""/><Setter Property=""Foreground"" Value=""#E8ECF2""/></Trigger></ControlTemplate.Triggers></ControlTemplate>")
+            Template = Parse(@"<ControlTemplate xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation"" xmlns:x=""http://schemas.microsoft.com/winfx/2006/xaml"" TargetType=""TabItem""><Border x:Name=""tab"" Background=""#0D0F12"" Padding=""22,14"" CornerRadius=""6,6,0,0""><ContentPresenter x:Name=""header"" ContentSource=""Header"" TextElement.Foreground=""{TemplateBinding Foreground}""/></Border><ControlTemplate.Triggers><Trigger Property=""IsSelected"" Value=""True""><Setter TargetName=""tab"" Property=""Background"" Value=""#171A1F""/><Setter TargetName=""header"" Property=""TextElement.Foreground"" Value=""#E8ECF2""/></Trigger></ControlTemplate.Triggers></ControlTemplate>")
         });
         return panel;
     }
