@@ -357,11 +357,11 @@ public sealed class NetworkAnalyzerView : Grid {
         close.Click+=(_,_)=>CloseDrawer();
         begin.Click+=async(_,_)=>{
             begin.IsEnabled=false;
-            scanCancellation=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
-            try{var result=await content.Run(scanCancellation.Token);scanOutput.Text=$"Descarga {result.Download:0.0} Mbps · Subida {result.Upload:0.0} Mbps";begin.Content="Repetir prueba";AddEvent("Prueba de velocidad completada");}
+            var scan=scanCancellation=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+            try{var result=await content.Run(scan.Token);scanOutput.Text=$"Descarga {result.Download:0.0} Mbps · Subida {result.Upload:0.0} Mbps";begin.Content="Repetir prueba";AddEvent("Prueba de velocidad completada");}
             catch(OperationCanceledException){scanOutput.Text="Prueba cancelada.";}
             catch(Exception ex){scanOutput.Text="No se completó: "+ex.Message;}
-            finally{begin.IsEnabled=true;}
+            finally{begin.IsEnabled=true;if(scanCancellation==scan)scanCancellation=null;scan.Dispose();}
         };
         ShowDrawer("Escaneo de conexión",content,actions);
     }
