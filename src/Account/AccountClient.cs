@@ -92,9 +92,10 @@ public sealed class AccountClient : IDisposable
             _ => "No se pudo completar la operación. Revisa tu conexión e inténtalo de nuevo.",
         };
         // A 400 carries a server-written message in its body, which overrides the mapped text; a
-        // null body or message falls back to the generic hint.
+        // null, empty or non-JSON body or a null message falls back to the generic hint.
         if (response.StatusCode == System.Net.HttpStatusCode.BadRequest)
-            message = (await response.Content.ReadFromJsonAsync<ApiError>())?.Message ?? "Revisa los datos ingresados.";
+            try { message = (await response.Content.ReadFromJsonAsync<ApiError>())?.Message ?? "Revisa los datos ingresados."; }
+            catch (System.Text.Json.JsonException) { message = "Revisa los datos ingresados."; }
         throw new InvalidOperationException(message);
     }
 
