@@ -1,8 +1,5 @@
-using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
 
 namespace BelraRex.Core;
 
@@ -76,8 +73,8 @@ public static class BundleUpdates {
     /// files are written, each to a unique temp name in workspace. The caller owns the returned
     /// temp files.
     /// </summary>
-    public static async Task<List<(UpdateFile File, string Temp)>> Extract(string archive, UpdateBundle bundle, IReadOnlyList<UpdateFile> manifest, IReadOnlySet<string> wanted, string workspace, string root, IProgress<UpdateProgress> progress, CancellationToken cancellation) {
-        var declared = manifest.ToDictionary(f => f.Path, StringComparer.OrdinalIgnoreCase);
+    public static async Task<List<(UpdateFile File, string Temp)>> Extract(string archive, UpdateBundle bundle, IReadOnlyList<UpdateFile> manifestFiles, IReadOnlySet<string> wanted, string workspace, string root, IProgress<UpdateProgress> progress, CancellationToken cancellation) {
+        var declared = manifestFiles.ToDictionary(f => f.Path, StringComparer.OrdinalIgnoreCase);
         var allowed = bundle.Files.ToHashSet(StringComparer.OrdinalIgnoreCase);
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var staged = new List<(UpdateFile File, string Temp)>();

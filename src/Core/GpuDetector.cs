@@ -27,10 +27,11 @@ public static class GpuDetector {
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate int EnumAdapters1(nint self, uint index, out nint adapter);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate int GetDesc1(nint self, out AdapterDescription description);
     [DllImport("dxgi.dll")] static extern int CreateDXGIFactory1(ref Guid iid, out nint factory);
+    const int EnumAdapters1Slot = 12, GetDesc1Slot = 10; const uint SoftwareAdapterFlag = 2;
     /// <summary>
     /// The DXGI error for an index past the last adapter ends enumeration rather than being thrown.
     /// </summary>
-    const int EnumAdapters1Slot = 12, GetDesc1Slot = 10; const uint SoftwareAdapterFlag = 2; const int AdapterNotFound = unchecked((int)0x887A0002);
+    const int AdapterNotFound = unchecked((int)0x887A0002);
     /// <summary>
     /// The first pointer of a COM object is its vtable; slot * pointer size indexes the method.
     /// </summary>

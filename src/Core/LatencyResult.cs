@@ -1,6 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-
 namespace BelraRex.Core;
 
 public sealed record LatencyResult(int Sent, int Received, double? MedianMs, double? MinMs, double? MaxMs, double? JitterMs) {

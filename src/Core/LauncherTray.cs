@@ -19,7 +19,7 @@ public sealed class LauncherTray : IDisposable
         this.window = window;
         var handle = new WindowInteropHelper(window).EnsureHandle();
         source = HwndSource.FromHwnd(handle)!;
-        source.AddHook(Message);
+        source.AddHook(WndProc);
         // Flags 0x1|0x2|0x4 make the shell read the message, icon and tip fields.
         data = new()
         {
@@ -37,7 +37,7 @@ public sealed class LauncherTray : IDisposable
             ("No se pudo crear el icono de bandeja.");
     }
 
-    private nint Message(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
+    private nint WndProc(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
     {
         // Opens the window on the mouse codes 0x0202, 0x0203 and 0x0205 carried in lParam.
         if (msg == Callback && lParam.ToInt32() is 0x0202 or 0x0203 or 0x0205)
@@ -68,7 +68,7 @@ public sealed class LauncherTray : IDisposable
     public void Dispose()
     {
         Shell_NotifyIcon(2, ref data);
-        source.RemoveHook(Message);
+        source.RemoveHook(WndProc);
         if (data.Icon != 0) DestroyIcon(data.Icon);
     }
 

@@ -1,11 +1,5 @@
-using System.Text.Json;
-
 namespace BelraRex.Core;
 
-/// <summary>
-/// Files listed in a bundle are fetched through its single download, checked against the bundle's
-/// own hash and size.
-/// </summary>
 public sealed class UpdateManifest
 {
     public string Version { get; set; } = "";
@@ -13,6 +7,10 @@ public sealed class UpdateManifest
     public List<UpdateFile> Files { get; set; } = [];
 }
 
+/// <summary>
+/// Files listed in a bundle are fetched through its single download, checked against the bundle's
+/// own hash and size.
+/// </summary>
 public sealed class UpdateBundle
 {
     public string Url { get; set; } = "";

@@ -22,9 +22,9 @@ public static class UpdatePaths
 
         // Anything in a .launcher folder and the protected files are off-limits so an update
         // cannot overwrite the launcher or its settings.
-        var launcherPart = normalized.Split('/')
+        var inLauncherFolder = normalized.Split('/')
             .Any(p => p.StartsWith(".launcher", StringComparison.OrdinalIgnoreCase));
-        if (launcherPart || ProtectedNames.Contains(Path.GetFileName(normalized),
+        if (inLauncherFolder || ProtectedNames.Contains(Path.GetFileName(normalized),
             StringComparer.OrdinalIgnoreCase))
             throw new InvalidDataException(
                 $"El actualizador no debe reemplazar {relative}.");
@@ -60,13 +60,13 @@ public static class UpdatePaths
         for (var current = target; current is not null;
              current = Path.GetDirectoryName(current))
         {
-            // Stops at the root, so links above the client folder are tolerated.
             if ((File.Exists(current) || Directory.Exists(current)) &&
                 (File.GetAttributes(current) &
                     FileAttributes.ReparsePoint) != 0)
                 throw new InvalidDataException(
                     $"No se puede actualizar el enlace {Path.GetRelativePath(root, current)}. " +
                     "Usa una instalación sin enlaces en C:\\GAME PROJECT.");
+            // Stops at the root, so links above the client folder are tolerated.
             if (string.Equals(current.TrimEnd(Path.DirectorySeparatorChar),
                 Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar),
                 StringComparison.OrdinalIgnoreCase))

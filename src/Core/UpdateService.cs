@@ -7,7 +7,7 @@ using System.Text.Json;
 
 namespace BelraRex.Core;
 
-public sealed partial class UpdateService
+public sealed class UpdateService
 {
     /// <summary>
     /// Shared by the manifest fetch, every file download and each bundle fetch; it is never
@@ -71,7 +71,7 @@ public sealed partial class UpdateService
         // Prepare wipes the workspace before hashing, so leftover .part files never get mixed into
         // this run.
         var changed = await FindChanges(files, progress, cancellation);
-        var downloads = new ConcurrentBag<(UpdateFile File, string Path)>();
+        var downloads = new ConcurrentBag<(UpdateFile File, string Temp)>();
         var bundles = BundleUpdates.Select(manifest.Bundles, changed);
         var archives = new List<string>();
         var total = changed.Sum(f => f.Size);
@@ -107,13 +107,13 @@ public sealed partial class UpdateService
             );
             // Rebuilt on every pass, so each bundle only extracts files that earlier bundles have
             // not already covered.
-            var covered = changed.Select(f => f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var needed = changed.Select(f => f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var extracted = await BundleUpdates.Extract
             (
                 archive,
                 bundle,
                 manifest.Files,
-                covered,
+                needed,
                 workspace,
                 root,
                 progress,
@@ -121,10 +121,10 @@ public sealed partial class UpdateService
             );
             foreach (var item in extracted) downloads.Add(item);
             completed += extracted.Sum(e => e.File.Size);
-            var done = extracted.Select(e => e.File.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var delivered = extracted.Select(e => e.File.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Whatever a bundle delivered is dropped from the list, so the parallel loop downloads
             // only what is left.
-            changed = changed.Where(f => !done.Contains(f.Path)).ToList();
+            changed = changed.Where(f => !delivered.Contains(f.Path)).ToList();
             archives.Add(archive);
         }
 
@@ -139,7 +139,7 @@ public sealed partial class UpdateService
             async (file, token) =>
             {
                 var temp = Path.Combine(workspace, Guid.NewGuid().ToString("N") + ".part");
-                var bundlePart = 0L;
+                var reported = 0L;
                 // An empty Url falls back to the manifest path with forward slashes, resolved
                 // against the manifest URI.
                 var relative = file.Url.Length == 0
@@ -153,8 +153,8 @@ public sealed partial class UpdateService
                     // The callback reports cumulative bytes for one file. Only the delta since the
                     // last report is added to the shared total, so retries and the final
                     // report(file.Size) are not counted twice.
-                    var current = Interlocked.Add(ref completed, bytes - bundlePart);
-                    bundlePart = bytes;
+                    var current = Interlocked.Add(ref completed, bytes - reported);
+                    reported = bytes;
                     // Progress maps to 20–90%. With nothing to download (total 0) it shows 90 and
                     // avoids dividing by zero.
                     progress.Report(new("Descargando " + file.Path, total == 0 ? 90 : 20 + 70.0 * current / total));
@@ -193,7 +193,7 @@ public sealed partial class UpdateService
     private static void CommitWithProgress
     (
         UpdateTransaction transaction,
-        List<(UpdateFile File, string Path)> staged,
+        List<(UpdateFile File, string Temp)> staged,
         IProgress<UpdateProgress> progress
     )
     {
@@ -206,8 +206,7 @@ public sealed partial class UpdateService
                 var now = Environment.TickCount64;
                 if (completed != total && now - previousReport < 100) return;
                 previousReport = now;
-                var value = 95D + 4D * completed / total;
-                progress.Report(new($"Instalando {completed:N0}/{total:N0}: {path}", value));
+                progress.Report(new($"Instalando {completed:N0}/{total:N0}: {path}", 95.0 + 4.0 * completed / total));
             }
         );
     }
@@ -292,13 +291,13 @@ public sealed partial class UpdateService
     private async Task StageClassicAliases
         (
             List<UpdateFile> files,
-            List<(UpdateFile File, string Path)> staged,
+            List<(UpdateFile File, string Temp)> staged,
             string workspace,
             CancellationToken cancellation
         )
     {
         var sources = staged.ToDictionary
-            (s => s.File.Path, s => s.Path, StringComparer.OrdinalIgnoreCase);
+            (s => s.File.Path, s => s.Temp, StringComparer.OrdinalIgnoreCase);
         foreach (var file in files)
         {
             foreach (var alias in file.ClassicAliases)

@@ -43,7 +43,7 @@ public sealed class UpdateTransaction
 
     public void Commit
         (
-            IReadOnlyList<(UpdateFile File, string Path)> files,
+            IReadOnlyList<(UpdateFile File, string Temp)> files,
             Action<int, int, string>? report = null
         )
     {
@@ -73,7 +73,7 @@ public sealed class UpdateTransaction
     }
 
     private List<UpdateJournalEntry> PrepareJournal
-        (IReadOnlyList<(UpdateFile File, string Path)> files)
+        (IReadOnlyList<(UpdateFile File, string Temp)> files)
     {
         var entries = new List<UpdateJournalEntry>(files.Count);
         foreach (var (file, staged) in files)
