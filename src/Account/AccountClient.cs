@@ -26,13 +26,13 @@ public sealed class AccountClient : IDisposable
 
     public async Task Register(string name, string password, string email)
     {
-        using var response = await http.PostAsJsonAsync("register", new { login_name = name, password = password, email = email });
+        using var response = await http.PostAsJsonAsync("register", new { login_name = name, password, email });
         await Check(response);
     }
 
     public async Task<LauncherSession> Login(string name, string password, bool remember)
     {
-        using var response = await http.PostAsJsonAsync("login", new { login_name = name, password = password, remember = remember });
+        using var response = await http.PostAsJsonAsync("login", new { login_name = name, password, remember });
         await Check(response);
         return await response.Content.ReadFromJsonAsync<LauncherSession>()
             ?? throw new IOException("Respuesta de sesión inválida.");

@@ -88,7 +88,7 @@ public static class NetworkTests
 
 public static class PowerProfile
 {
-    private static readonly string Backup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyrirenProject", "Launcher", "power-plan.txt");
+    private static readonly string Backup = Path.Combine(BoostPreferences.DirectoryPath, "power-plan.txt");
     public static async Task Enable()
     {
         var match = Regex.Match(await Run("/getactivescheme"), "[a-fA-F0-9]{8}-(?:[a-fA-F0-9]{4}-){3}[a-fA-F0-9]{12}");
@@ -160,7 +160,7 @@ public sealed record RegistryChange(string Option, bool Machine, string Path, st
         // qualified .exe name; anything else, such as a tampered backup, throws before any read or
         // write.
         var known = SystemBoost.RegistryTargets([]).Any(target => target.Option == Option && target.Machine == Machine && target.Path == Path && target.Name == Name);
-        var gpu = Option == "gpu" && !Machine && Path == @"Software\Microsoft\DirectX\UserGpuPreferences" && System.IO.Path.IsPathFullyQualified(Name) && Name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
+        var gpu = Option == "gpu" && !Machine && Path == SystemBoost.GpuRegistryPath && System.IO.Path.IsPathFullyQualified(Name) && Name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
         if (!known && !gpu) throw new InvalidOperationException("El respaldo contiene una opción no permitida.");
         if (Kind is not (RegistryValueKind.String or RegistryValueKind.DWord) || (Value?.Length ?? 0) > 4096) throw new InvalidOperationException("Valor de respaldo no válido.");
         // Without a culture this parse uses the current culture, while writing and scripting parse

@@ -19,23 +19,24 @@ using System.Diagnostics;
 /// <summary>Applies graphics profiles to the client's INI files and keeps a backup of the original values.</summary>
 public sealed class IniProfile
 {
+    private readonly string directory; private readonly string backup;
     /// <summary>
     /// The sentinel is passed as the lookup fallback, so an absent key can be told apart from a key
     /// whose value is empty.
     /// </summary>
-    private readonly string directory; private readonly string backup; private const string MissingValue = "__SYRIREN_MISSING__";
+    private const string MissingValue = "__SYRIREN_MISSING__";
 
     public IniProfile(string directory)
     {
         this.directory = Path.GetFullPath(directory);
-        this.backup = Path.Combine(this.directory, "belrarex-profile-backup.json");
+        backup = Path.Combine(this.directory, "belrarex-profile-backup.json");
     }
 
     public void Apply(bool classic, string profile, bool shadows, bool effects, bool weather, bool fps, bool? environment=null, bool? vsync=null)
     {
-        if (!Directory.Exists(this.directory)) throw new DirectoryNotFoundException("Primero instala el cliente.");
-        var entries = File.Exists(this.backup)
-            ? JsonSerializer.Deserialize<List<Original>>(File.ReadAllText(this.backup))!
+        if (!Directory.Exists(directory)) throw new DirectoryNotFoundException("Primero instala el cliente.");
+        var entries = File.Exists(backup)
+            ? JsonSerializer.Deserialize<List<Original>>(File.ReadAllText(backup))!
             : [];
         void Set(string file, string section, string key, string value)
         {
@@ -43,13 +44,13 @@ public sealed class IniProfile
             // from before any profile, and Restore returns to it.
             if(!entries.Any(e=>e.File==file&&e.Section==section&&e.Key==key))
             {
-                var data=new StringBuilder(1024); GetPrivateProfileString(section,key,MissingValue,data,(uint)data.Capacity,Path.Combine(this.directory,
+                var data=new StringBuilder(1024); GetPrivateProfileString(section,key,MissingValue,data,(uint)data.Capacity,Path.Combine(directory,
                     file)); entries.Add(new(file,section,key,data.ToString()==MissingValue?null:data.ToString()));
                 // The backup is saved before the INI write. If a later write throws, the values
                 // already changed can still be restored.
-                File.WriteAllText(this.backup,JsonSerializer.Serialize(entries));
+                File.WriteAllText(backup,JsonSerializer.Serialize(entries));
             }
-            if(!WritePrivateProfileString(section,key,value,Path.Combine(this.directory,file))) throw new IOException("No se pudo guardar el perfil gráfico.");
+            if(!WritePrivateProfileString(section,key,value,Path.Combine(directory,file))) throw new IOException("No se pudo guardar el perfil gráfico.");
         }
         Set("config.ini","Weather","Enabled",weather?"1":"0");
         // The classic client only gets the weather, crowd and boost keys. The early return leaves
@@ -69,7 +70,7 @@ public sealed class IniProfile
         // When environment is null, boids stay enabled for every profile except "Rendimiento".
         Set("config.ini","Render","DisableBoids",(environment ?? profile!="Rendimiento")?"0":"1");
         // When vsync is null, the key is neither written nor added to the backup.
-        if(vsync is { } include) Set("config.ini","Render","VSync",include?"1":"0");
+        if(vsync is { } enabled) Set("config.ini","Render","VSync",enabled?"1":"0");
         // A value of -1 removes the cap, and 60 caps the frame rate.
         Set("config.ini","Render","FpsCap",fps?"60":"-1");
         Set("config.ini","Render","Antialiasing",
@@ -79,18 +80,18 @@ public sealed class IniProfile
 
     public void Restore()
     {
-        if (!File.Exists(this.backup)) return;
-        foreach (var e in JsonSerializer.Deserialize<List<Original>>(File.ReadAllText(this.backup))!)
+        if (!File.Exists(backup)) return;
+        foreach (var entry in JsonSerializer.Deserialize<List<Original>>(File.ReadAllText(backup))!)
         {
             // Only the three file names that Apply writes are accepted. This stops an edited
             // backup from sending writes to any other file in the directory.
-            if (e.File is not ("config.ini" or "boost.ini" or "Performance.ini")) throw new InvalidDataException("Respaldo no válido.");
-            if(!WritePrivateProfileString(e.Section,e.Key,e.Value,Path.Combine(this.directory,
-                e.File))) throw new IOException("No se pudo restaurar el perfil.");
+            if (entry.File is not ("config.ini" or "boost.ini" or "Performance.ini")) throw new InvalidDataException("Respaldo no válido.");
+            if(!WritePrivateProfileString(entry.Section,entry.Key,entry.Value,Path.Combine(directory,
+                entry.File))) throw new IOException("No se pudo restaurar el perfil.");
         }
         // The backup is deleted only after every entry was written back. A failure part-way keeps
         // it for another attempt.
-        File.Delete(this.backup);
+        File.Delete(backup);
     }
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
@@ -103,28 +104,28 @@ public sealed class IniProfile
 /// <summary>User-session keyboard repeat/delay policy.</summary>
 public static class KeyboardRepeat
 {
-    const uint Speed=0x000A;
-    const uint Delay=0x0016;
+    const uint GetSpeed=0x000A;
+    const uint GetDelay=0x0016;
     const uint SetSpeed=0x000B;
     const uint SetDelay=0x0017;
-    const uint Write=0x0001;
-    const uint Persist=0x0002;
+    const uint UpdateProfile=0x0001;
+    const uint Broadcast=0x0002;
     [DllImport("user32.dll", EntryPoint = "SystemParametersInfoW", SetLastError = true)]
     static extern bool Get(uint action,uint parameter,ref uint value,uint flags);
     [DllImport("user32.dll", EntryPoint = "SystemParametersInfoW", SetLastError = true)]
     static extern bool Set(uint action,uint value,nint parameter,uint flags);
     public static (uint Speed,uint Delay) Read()
     {
-        uint s=0,d=0; if(!Get(Speed,0,ref s,0)||!Get(Delay,0,ref d,0)) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()); return(s,d);
+        uint speed=0,delay=0; if(!Get(GetSpeed,0,ref speed,0)||!Get(GetDelay,0,ref delay,0)) throw new Win32Exception(Marshal.GetLastWin32Error()); return(speed,delay);
     }
     public static void Apply(uint speed,uint delay)
     {
         // The accepted ranges are speed 0–31 and delay 0–3, the ranges the SystemParametersInfo
         // repeat settings take.
         if(speed>31||delay>3) throw new ArgumentException("Parámetros del teclado no válidos.");
-        // Write|Persist updates the user profile and broadcasts the change. If the speed is set
+        // UpdateProfile|Broadcast updates the user profile and broadcasts the change. If the speed is set
         // and then the delay fails, the speed stays changed.
-        if(!Set(SetSpeed,speed,0,Write|Persist)||!Set(SetDelay,delay,0,Write|Persist)) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+        if(!Set(SetSpeed,speed,0,UpdateProfile|Broadcast)||!Set(SetDelay,delay,0,UpdateProfile|Broadcast)) throw new Win32Exception(Marshal.GetLastWin32Error());
     }
 }
 
@@ -324,9 +325,9 @@ public static class MemoryTools
 
     public static IReadOnlyList<MemoryApplication> Applications()
     {
-        using var current=System.Diagnostics.Process.GetCurrentProcess();
+        using var current=Process.GetCurrentProcess();
         var rows=new List<(string Path,long Bytes)>();
-        foreach(var process in System.Diagnostics.Process.GetProcesses())
+        foreach(var process in Process.GetProcesses())
         using(process)
         {
             try
@@ -351,9 +352,9 @@ public static class MemoryTools
 
     public static int TrimSelected(IReadOnlySet<string> selected,IReadOnlySet<string> excluded)
     {
-        using var current=System.Diagnostics.Process.GetCurrentProcess();
+        using var current=Process.GetCurrentProcess();
         int count=0;
-        foreach(var process in System.Diagnostics.Process.GetProcesses())
+        foreach(var process in Process.GetProcesses())
         using(process)
         {
             try
@@ -417,8 +418,8 @@ public static class NetworkDiagnostics
         // Only adapters that are up and not loopback are listed. Each one shows its configured DNS
         // servers.
         var adapters=NetworkInterface.GetAllNetworkInterfaces()
-            .Where(adapter=>adapter.OperationalStatus==System.Net.NetworkInformation.OperationalStatus.Up &&
-                adapter.NetworkInterfaceType!=System.Net.NetworkInformation.NetworkInterfaceType.Loopback)
+            .Where(adapter=>adapter.OperationalStatus==OperationalStatus.Up &&
+                adapter.NetworkInterfaceType!=NetworkInterfaceType.Loopback)
             .Select(adapter=>
             {
                 var properties=adapter.GetIPProperties();

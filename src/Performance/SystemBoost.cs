@@ -82,10 +82,10 @@ public static class SystemBoost {
     var machineApply=operations.Where(row=>row.Machine).Select(row=>row.Script()).ToList();
     var machineRollback=userApply.Where(row=>row.Machine).Select(row=>row.Script()).ToList();
     await PrepareServices(state,enabling,disabling,machineApply,machineRollback);
-    if(enabling.Contains("keyboard")&&state.KeyboardSpeed==null) {var r=KeyboardRepeat.Read();state.KeyboardSpeed=r.Item1;state.KeyboardDelay=r.Item2;}
+    if(enabling.Contains("keyboard")&&state.KeyboardSpeed==null) {var (speed,delay)=KeyboardRepeat.Read();state.KeyboardSpeed=speed;state.KeyboardDelay=delay;}
     if(enabling.Contains("lastaccess")) {
       // An existing saved value wins over a fresh read, which could already be the boosted 1.
-      var original=state.LastAccess??await ReadLastAccess();state.LastAccess=original;machineApply.Add(LastAccessScript(1));machineRollback.Add(LastAccessScript(state.LastAccess.Value));
+      state.LastAccess??=await ReadLastAccess();machineApply.Add(LastAccessScript(1));machineRollback.Add(LastAccessScript(state.LastAccess.Value));
     }
     if(disabling.Contains("lastaccess")&&state.LastAccess!=null) {
       // The rollback for this restore is the value read now, not the saved original.

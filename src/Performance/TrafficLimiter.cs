@@ -42,8 +42,8 @@ public static class TrafficLimiter
         var bitsPerSecond = (long)(mbps * 1_000_000m);
         // $syrirenCreated stays false until New-NetQosPolicy succeeds. The rollback checks it so
         // that a policy that already existed before this run is never removed.
-        return $"$syrirenCreated=$false;" +
-               $"Get-Command New-NetQosPolicy -ErrorAction Stop|Out-Null;" +
+        return "$syrirenCreated=$false;" +
+               "Get-Command New-NetQosPolicy -ErrorAction Stop|Out-Null;" +
                $"if(Get-NetQosPolicy -Name '{name}' -PolicyStore ActiveStore -ErrorAction SilentlyContinue)" +
                "{throw 'La aplicación ya tiene un límite Syriren. Quítalo antes de cambiarlo.'};" +
                $"New-NetQosPolicy -Name '{name}' -AppPathNameMatchCondition {WindowsCommand.Quote(path)} -ThrottleRateActionBitsPerSecond {bitsPerSecond} -PolicyStore ActiveStore -NetworkProfile All -ErrorAction Stop|Out-Null;" +
