@@ -13,9 +13,9 @@ public partial class AccountWindow : Window
     private bool registering;
     public LauncherSession? Session { get; private set; }
     public bool Registered { get; private set; }
-    public AccountWindow(string api)
+    public AccountWindow(string apiUrl)
     {
-        accounts = new(api);
+        accounts = new(apiUrl);
         InitializeComponent();
         // Clamps the design size to the work area minus a 30-pixel margin, so on a small screen
         // the fixed 460x640 window still fits and CenterScreen leaves it fully visible.

@@ -33,8 +33,8 @@ public sealed class BandwidthGauge : StackPanel
     /// </summary>
     private static Point Arc(double fraction)
     {
-        double a = (150 + 240 * fraction) * Math.PI / 180;
-        return new Point(110 + 86 * Math.Cos(a), 95 + 86 * Math.Sin(a));
+        double angle = (150 + 240 * fraction) * Math.PI / 180;
+        return new Point(110 + 86 * Math.Cos(angle), 95 + 86 * Math.Sin(angle));
     }
     public void SetValue(double mbps)
     {

@@ -18,7 +18,7 @@ public sealed class CounterStrikeWordmark : Viewbox
         Grid grid = new() { Width = 400, Height = 88 };
         StackPanel word = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left };
         word.Children.Add(Lettering("Counter", 36));
-        Viewbox crosshair = new()
+        Viewbox figure = new()
         {
             Width = 40,
             Height = 45,
@@ -30,7 +30,7 @@ public sealed class CounterStrikeWordmark : Viewbox
                 Stretch = Stretch.Uniform
             }
         };
-        word.Children.Add(crosshair);
+        word.Children.Add(figure);
         word.Children.Add(Lettering("Strike 1.6", 36));
         grid.Children.Add(word);
         // Three columns: the outer two are star columns that share the 100 units left after the

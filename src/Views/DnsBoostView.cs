@@ -92,7 +92,7 @@ public sealed class DnsBoostView : StackPanel
         // Reads the adapter list again instead of using the selected item, so the servers shown
         // reflect settings just applied or restored. If the adapter now has no servers, the
         // previous current value is kept.
-        if (adapters.SelectedItem is DnsAdapter row && DnsAdapter.Active().FirstOrDefault(a => a.Id == row.Id) is { CurrentServers.Length: > 0 } found)
+        if (adapters.SelectedItem is DnsAdapter selected && DnsAdapter.Active().FirstOrDefault(a => a.Id == selected.Id) is { CurrentServers.Length: > 0 } found)
             current = new DnsProvider("Windows", found.CurrentServers);
         Render();
     }
@@ -103,8 +103,8 @@ public sealed class DnsBoostView : StackPanel
         var local = IPAddress.Parse(adapter.LocalAddress);
         // The active resolver is timed alongside the public list so both can be compared, but it
         // is never ranked or offered as a choice.
-        var tasks = providers.Concat(current is null ? [] : [current]).ToList();
-        await Task.WhenAll(tasks.Select(async p =>
+        var resolvers = providers.Concat(current is null ? [] : [current]).ToList();
+        await Task.WhenAll(resolvers.Select(async p =>
         {
             await DnsBenchmark.Measure(p, local);
             // Only the first address of each resolver is pinged; a missing entry in pings renders
@@ -141,17 +141,17 @@ public sealed class DnsBoostView : StackPanel
         rows.Children.Clear();
         if (current is not null) rows.Children.Add(Row(current, "—", true, false));
         // Unmeasured resolvers sort last because a null time is treated as double.MaxValue.
-        var list = providers.OrderBy(p => p.Milliseconds ?? double.MaxValue).ToList();
+        var ranked = providers.OrderBy(p => p.Milliseconds ?? double.MaxValue).ToList();
         // Stays null until at least one resolver has a DNS time, so no row gets the highlighted
         // button before measuring.
-        var fastest = list.FirstOrDefault(p => p.Milliseconds is not null);
+        var fastest = ranked.FirstOrDefault(p => p.Milliseconds is not null);
         var group = new StackPanel();
-        for (var i = 0; i < list.Count; i++)
+        for (var i = 0; i < ranked.Count; i++)
         {
             // Ranks start at 1; the current resolver row above the list shows a dash instead.
-            group.Children.Add(Row(list[i], (i + 1).ToString(), false, list[i] == fastest));
+            group.Children.Add(Row(ranked[i], (i + 1).ToString(), false, ranked[i] == fastest));
             // A one-pixel divider goes between rows but not after the last one.
-            if (i < list.Count - 1)
+            if (i < ranked.Count - 1)
                 group.Children.Add(new Border { Height = 1, Background = RamBoostView.Color("#23272E"), Margin = new Thickness(0) });
         }
         rows.Children.Add(Card(group));
@@ -165,10 +165,10 @@ public sealed class DnsBoostView : StackPanel
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(width, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(200) });
 
-        var api = new Border { CornerRadius = new CornerRadius(9), BorderBrush = RamBoostView.Color("#303743"), BorderThickness = new Thickness(1), Width = 36, Height = 38 };
-        api.Child = RamBoostView.Label(rank, 14);
-        ((System.Windows.Controls.TextBlock)api.Child).TextAlignment = TextAlignment.Center;
-        row.Children.Add(api);
+        var badge = new Border { CornerRadius = new CornerRadius(9), BorderBrush = RamBoostView.Color("#303743"), BorderThickness = new Thickness(1), Width = 36, Height = 38 };
+        badge.Child = RamBoostView.Label(rank, 14);
+        ((TextBlock)badge.Child).TextAlignment = TextAlignment.Center;
+        row.Children.Add(badge);
 
         var name = RamBoostView.Label(provider.Name, 15);
         name.FontWeight = FontWeights.SemiBold;

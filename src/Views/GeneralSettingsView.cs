@@ -38,9 +38,9 @@ public sealed class GeneralSettingsView : ScrollViewer
         HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
     }
 
-    public void Configure(GeneralPreferences p, Action save, Action<bool> startup, Action reset, Action pcBoost, Action dns)
+    public void Configure(GeneralPreferences preferences, Action save, Action<bool> startup, Action reset, Action pcBoost, Action dns)
     {
-        current = p;
+        current = preferences;
         // A WPF element can have only one logical parent, so re-adding the readout without
         // removing it first would throw.
         if (hardware.Parent is Panel oldHost)
@@ -52,31 +52,31 @@ public sealed class GeneralSettingsView : ScrollViewer
         header.Children.Add(defaults); header.Children.Add(RamBoostView.Label("Ajustes generales", 26));
         defaults.Click += (_, _) => reset();
         root.Children.Add(header);
-        var row1 = new DockPanel();
-        row1.Children.Add(RamBoostView.Label("Preferencias", 18));
+        var preferencesRow = new DockPanel();
+        preferencesRow.Children.Add(RamBoostView.Label("Preferencias", 18));
         var preferenceControls = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         preferenceControls.Children.Add(RamBoostView.Button("Español (ES)"));
         // SelectedItem only matches when the saved size is exactly one of the listed strings; any
         // other size leaves the box empty.
-        var size = new ComboBox { ItemsSource = new[] { "1280 × 800", "1440 × 810", "1600 × 950", "1920 × 1080" }, SelectedItem = $"{p.WindowWidth} × {p.WindowHeight}", Width=180, Height=40, Margin = new Thickness(12,0,0,0) };
+        var size = new ComboBox { ItemsSource = new[] { "1280 × 800", "1440 × 810", "1600 × 950", "1920 × 1080" }, SelectedItem = $"{preferences.WindowWidth} × {preferences.WindowHeight}", Width=180, Height=40, Margin = new Thickness(12,0,0,0) };
         NetworkAnalyzerView.StyleCombo(size);
-        preferenceControls.Children.Add(size); row1.Children.Add(preferenceControls); root.Children.Add(Card(row1));
+        preferenceControls.Children.Add(size); preferencesRow.Children.Add(preferenceControls); root.Children.Add(Card(preferencesRow));
         // Splits on the multiplication sign, so "1600 × 950" gives width 1600 and height 950; the
         // spaces are trimmed before parsing.
-        size.SelectionChanged += (_, _) => { if (size.SelectedItem is string s){var parts=s.Split('×');p.WindowWidth=int.Parse(parts[0].Trim());p.WindowHeight=int.Parse(parts[1].Trim());save();} };
+        size.SelectionChanged += (_, _) => { if (size.SelectedItem is string s){var parts=s.Split('×');preferences.WindowWidth=int.Parse(parts[0].Trim());preferences.WindowHeight=int.Parse(parts[1].Trim());save();} };
         var grid=new Grid();grid.ColumnDefinitions.Add(new());grid.ColumnDefinitions.Add(new(){Width=new(24)});grid.ColumnDefinitions.Add(new());grid.RowDefinitions.Add(new());grid.RowDefinitions.Add(new());root.Children.Add(grid);
         // The startup callback runs before the preference changes, so if it throws, the value is
         // not saved and the toggle reverts.
-        var s1=Section("▣  Comportamiento de la aplicación"); Toggle(s1,"Iniciar al iniciar Windows",p.StartWithWindows,v=>{startup(v);p.StartWithWindows=v;save();}); Toggle(s1,"Minimizar a la bandeja al cerrar",p.CloseToTray,v=>{p.CloseToTray=v;save();}); Add(grid,s1,0,0);
-        var s2=Section("♧  Notificaciones"); Toggle(s2,"Avisar al abrir una conexión de juego",p.ConnectionAlerts,v=>{p.ConnectionAlerts=v;save();}); Toggle(s2,"Alertas de servidor no disponible",p.ServerAlerts,v=>{p.ServerAlerts=v;save();}); Add(grid,s2,2,0);
-        var s3=Section("⚡  Opciones de optimización");var boost=RamBoostView.Button("Configurar PC Boost");boost.Click+=(_,_)=>pcBoost();s3.Children.Add(boost);Disabled(s3,"Usar rutas duales","Requiere nodos y un servicio de túneles. No está disponible en esta versión.");
+        var behaviour=Section("▣  Comportamiento de la aplicación"); Toggle(behaviour,"Iniciar al iniciar Windows",preferences.StartWithWindows,v=>{startup(v);preferences.StartWithWindows=v;save();}); Toggle(behaviour,"Minimizar a la bandeja al cerrar",preferences.CloseToTray,v=>{preferences.CloseToTray=v;save();}); Add(grid,behaviour,0,0);
+        var notifications=Section("♧  Notificaciones"); Toggle(notifications,"Avisar al abrir una conexión de juego",preferences.ConnectionAlerts,v=>{preferences.ConnectionAlerts=v;save();}); Toggle(notifications,"Alertas de servidor no disponible",preferences.ServerAlerts,v=>{preferences.ServerAlerts=v;save();}); Add(grid,notifications,2,0);
+        var optimization=Section("⚡  Opciones de optimización");var boost=RamBoostView.Button("Configurar PC Boost");boost.Click+=(_,_)=>pcBoost();optimization.Children.Add(boost);Disabled(optimization,"Usar rutas duales","Requiere nodos y un servicio de túneles. No está disponible en esta versión.");
         // Maps 1 s to index 0, 5 s to index 2 and any other value to "Equilibrada" (2 s); saving
         // maps the index back the same way.
-        var precision=new ComboBox{ItemsSource=new[]{"Alta · 1 segundo","Equilibrada · 2 segundos","Ligera · 5 segundos"},SelectedIndex=p.ProbeSeconds==1?0:p.ProbeSeconds==5?2:1,Margin=new Thickness(0,12,0,12)};s3.Children.Add(RamBoostView.Label("Precisión del monitoreo",14));NetworkAnalyzerView.StyleCombo(precision);s3.Children.Add(precision);precision.SelectionChanged += (_,_)=>{p.ProbeSeconds=precision.SelectedIndex==0?1:precision.SelectedIndex==2?5:2;save();};
-        Disabled(s3,"Protocolo de redirección · No disponible","No se redirige tráfico sin un servicio de túneles.");Add(grid,s3,0,1);
+        var precision=new ComboBox{ItemsSource=new[]{"Alta · 1 segundo","Equilibrada · 2 segundos","Ligera · 5 segundos"},SelectedIndex=preferences.ProbeSeconds==1?0:preferences.ProbeSeconds==5?2:1,Margin=new Thickness(0,12,0,12)};optimization.Children.Add(RamBoostView.Label("Precisión del monitoreo",14));NetworkAnalyzerView.StyleCombo(precision);optimization.Children.Add(precision);precision.SelectionChanged += (_,_)=>{preferences.ProbeSeconds=precision.SelectedIndex==0?1:precision.SelectedIndex==2?5:2;save();};
+        Disabled(optimization,"Protocolo de redirección · No disponible","No se redirige tráfico sin un servicio de túneles.");Add(grid,optimization,0,1);
         // The readout's visibility follows the preference at once, without waiting for the next
         // three-second tick.
-        var s4=Section("⚒  Opciones avanzadas");Toggle(s4,"Monitoreo de hardware",p.HardwareMonitor,v=>{p.HardwareMonitor=v;save();UpdateHardware();});s4.Children.Add(hardware);UpdateHardware();Disabled(s4,"Atajo para reiniciar conexiones","No se reinician las conexiones del sistema desde este launcher.");s4.Children.Add(RamBoostView.Label("Versión IP del análisis: IPv4",14));var dnsButton=RamBoostView.Button("Restaurar configuración DNS");dnsButton.Click+=(_,_)=>dns();s4.Children.Add(dnsButton);Add(grid,s4,2,1);
+        var advanced=Section("⚒  Opciones avanzadas");Toggle(advanced,"Monitoreo de hardware",preferences.HardwareMonitor,v=>{preferences.HardwareMonitor=v;save();UpdateHardware();});advanced.Children.Add(hardware);UpdateHardware();Disabled(advanced,"Atajo para reiniciar conexiones","No se reinician las conexiones del sistema desde este launcher.");advanced.Children.Add(RamBoostView.Label("Versión IP del análisis: IPv4",14));var dnsButton=RamBoostView.Button("Restaurar configuración DNS");dnsButton.Click+=(_,_)=>dns();advanced.Children.Add(dnsButton);Add(grid,advanced,2,1);
     }
     private void UpdateHardware()
     {
@@ -84,13 +84,13 @@ public sealed class GeneralSettingsView : ScrollViewer
         hardware.Visibility = current?.HardwareMonitor == true ? Visibility.Visible : Visibility.Collapsed;
         if (current?.HardwareMonitor == true)
         {
-            var (total,available,percent)=MemoryTools.Snapshot();
+            var (_,available,percent)=MemoryTools.Snapshot();
             // Available bytes divided by 2^30, so 4294967296 shows as "4.0 GB".
             hardware.Text=$"RAM: {percent}% usada · {available/1073741824d:F1} GB disponibles";
         }
     }
-    private static StackPanel Section(string title){var s=new StackPanel();s.Children.Add(new TextBlock{Text=title,FontSize=18,Foreground=RamBoostView.Color("#E4EAF3"),FontWeight=FontWeights.SemiBold,Margin=new(0,0,0,22)});return s;}
-    private static void Add(Grid grid, StackPanel content,int col,int row){var c=Card(content);Grid.SetColumn(c,col);Grid.SetRow(c,row);grid.Children.Add(c);}
+    private static StackPanel Section(string title){var section=new StackPanel();section.Children.Add(new TextBlock{Text=title,FontSize=18,Foreground=RamBoostView.Color("#E4EAF3"),FontWeight=FontWeights.SemiBold,Margin=new(0,0,0,22)});return section;}
+    private static void Add(Grid grid, StackPanel content,int col,int row){var card=Card(content);Grid.SetColumn(card,col);Grid.SetRow(card,row);grid.Children.Add(card);}
     private static Border Card(UIElement content)=>new(){Child=content,Padding=new(24),Background=RamBoostView.Color("#111316"),CornerRadius=new(7),Margin=new(0,12,0,12)};
     /// <summary>
     /// Reuses Toggle and then takes the last child, which is the CheckBox Toggle just added; the
@@ -126,10 +126,10 @@ public sealed class HardwareMonitorView : UniformGrid
 {
     private readonly CpuSampler cpu=new();
     private readonly GpuSampler gpu=new();
-    private readonly ResourceChartCard cpuCard=new("CPU · uso total",System.Windows.Media.Brushes.Turquoise,true);
-    private readonly ResourceChartCard ramCard=new("MEMORIA RAM · uso físico",System.Windows.Media.Brushes.CornflowerBlue,true);
-    private readonly ResourceChartCard gpuCard=new("GPU · motores 3D combinados",System.Windows.Media.Brushes.MediumOrchid,true);
-    private readonly ResourceChartCard netCard=new("RED · descarga + subida (Mbps)",System.Windows.Media.Brushes.Goldenrod,false);
+    private readonly ResourceChartCard cpuCard=new("CPU · uso total",Brushes.Turquoise,true);
+    private readonly ResourceChartCard ramCard=new("MEMORIA RAM · uso físico",Brushes.CornflowerBlue,true);
+    private readonly ResourceChartCard gpuCard=new("GPU · motores 3D combinados",Brushes.MediumOrchid,true);
+    private readonly ResourceChartCard netCard=new("RED · descarga + subida (Mbps)",Brushes.Goldenrod,false);
     /// <summary>
     /// Last byte counters per adapter Id, so each tick reports only the traffic since the previous
     /// tick.
@@ -146,9 +146,9 @@ public sealed class HardwareMonitorView : UniformGrid
     private void Update()
     {
         // A null reading charts as "Midiendo…" instead of a percentage.
-        var c=cpu.Read();cpuCard.Sample(c,c is null?"Midiendo…":$"{c:0}%");
+        var cpuLoad=cpu.Read();cpuCard.Sample(cpuLoad,cpuLoad is null?"Midiendo…":$"{cpuLoad:0}%");
         var (total,available,percent)=MemoryTools.Snapshot();ramCard.Sample(percent,$"{percent}% · {(total-available)/1073741824d:0.0} / {total/1073741824d:0.0} GB");
-        var graphics=gpu.Read();gpuCard.Sample(graphics,graphics is null?"Midiendo / no disponible":$"{graphics:0}%");
+        var gpuLoad=gpu.Read();gpuCard.Sample(gpuLoad,gpuLoad is null?"Midiendo / no disponible":$"{gpuLoad:0}%");
         UpdateNetwork();
     }
     private void UpdateNetwork()
@@ -156,7 +156,7 @@ public sealed class HardwareMonitorView : UniformGrid
         // Real elapsed time since the last sample is used, so a late tick does not inflate the
         // rate.
         double seconds=elapsed.Elapsed.TotalSeconds;elapsed.Restart();long receive=0,send=0;
-        foreach(var adapter in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Where(row=>row.OperationalStatus==System.Net.NetworkInformation.OperationalStatus.Up&&row.NetworkInterfaceType!=System.Net.NetworkInformation.NetworkInterfaceType.Loopback))
+        foreach(var adapter in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Where(nic=>nic.OperationalStatus==System.Net.NetworkInformation.OperationalStatus.Up&&nic.NetworkInterfaceType!=System.Net.NetworkInformation.NetworkInterfaceType.Loopback))
         {
             try
             {
@@ -191,8 +191,8 @@ public sealed class MemoryExclusionWindow : Window
         var header=new StackPanel();DockPanel.SetDock(header,Dock.Top);host.Children.Add(header);
         header.Children.Add(RamBoostView.Label("Agregar aplicación",23));var explanation=RamBoostView.Label("Las aplicaciones elegidas quedarán excluidas de la limpieza.",14);explanation.Margin=new Thickness(0,10,0,22);header.Children.Add(explanation);
         var actions=new StackPanel{Orientation=Orientation.Horizontal};header.Children.Add(actions);
-        var procesos=RamBoostView.Button("Procesos en ejecución");actions.Children.Add(procesos);
-        var examinar=RamBoostView.Button("Examinar archivo");actions.Children.Add(examinar);
+        var processesButton=RamBoostView.Button("Procesos en ejecución");actions.Children.Add(processesButton);
+        var browseButton=RamBoostView.Button("Examinar archivo");actions.Children.Add(browseButton);
         var search=new TextBox{Margin=new Thickness(0,18,0,16),Padding=new Thickness(12),ToolTip="Buscar por nombre o ruta"};header.Children.Add(search);
         var actionBar=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(0,20,0,0)};DockPanel.SetDock(actionBar,Dock.Bottom);host.Children.Add(actionBar);
         var cancel=RamBoostView.Button("Cancelar");cancel.Click+=(_,_)=>DialogResult=false;actionBar.Children.Add(cancel);
@@ -209,12 +209,12 @@ public sealed class MemoryExclusionWindow : Window
                 rows.Add(check);list.Children.Add(check);
             }
         }
-        procesos.Click+=(_,_)=>Load();
+        processesButton.Click+=(_,_)=>Load();
         // Filters on the stored path only, not on the process name shown in the label.
         search.TextChanged+=(_,_)=>{foreach(var row in rows)row.Visibility=((string)row.Tag).Contains(search.Text,StringComparison.OrdinalIgnoreCase)?Visibility.Visible:Visibility.Collapsed;};
         // Chosen files are normalized to full paths and close the dialog at once, along with any
         // rows already selected.
-        examinar.Click+=(_,_)=>{var dialog=new Microsoft.Win32.OpenFileDialog{Title="Excluir aplicación de la limpieza",Filter="Aplicaciones (*.exe)|*.exe",Multiselect=true,CheckFileExists=true};if(dialog.ShowDialog(this)==true){foreach(var path in dialog.FileNames)selected.Add(Path.GetFullPath(path));DialogResult=true;}};
+        browseButton.Click+=(_,_)=>{var dialog=new Microsoft.Win32.OpenFileDialog{Title="Excluir aplicación de la limpieza",Filter="Aplicaciones (*.exe)|*.exe",Multiselect=true,CheckFileExists=true};if(dialog.ShowDialog(this)==true){foreach(var path in dialog.FileNames)selected.Add(Path.GetFullPath(path));DialogResult=true;}};
         Load();
     }
 }

@@ -30,19 +30,19 @@ public sealed class NetworkAnalyzerView : Grid {
     /// a separate series instead of mixing values. The list is created on first read, so reading
     /// this property can add a dictionary entry.
     /// </summary>
-    private List<Sample> samples => destinationSamples.TryGetValue(Destination(), out var value) ? value : destinationSamples[Destination()] = new();
+    private List<Sample> Samples => destinationSamples.TryGetValue(Destination(), out var value) ? value : destinationSamples[Destination()] = new();
     private readonly Queue<string> events = new();
     private readonly TextBlock health,metrics,summary,ip,adapterLabel,toolSummary,toolOutput,scanOutput,drawerText;
     private readonly Canvas chart;
     private readonly ComboBox regions,range;
-    private readonly TextBox host,amount;
+    private readonly TextBox host,probeCount;
 	    private readonly CancellationTokenSource lifetime=new();
 	    private readonly System.Windows.Threading.DispatcherTimer timer;
 	    private CancellationTokenSource? scanCancellation;
 	    private string target="internet",testMode="MTR";
 	    private bool running,busy,started;
 	    private DateTime began;
-	    private BelraRex.Performance.StabilityTest.Report? stabilityReport;
+	    private StabilityTest.Report? stabilityReport;
 	    public string ServerHost{get;set;}="";
 	    public int ServerPort{get;set;}
 
@@ -54,7 +54,7 @@ public sealed class NetworkAnalyzerView : Grid {
         regions=new ComboBox{ItemsSource=AwsRegion.All(),SelectedIndex=0};StyleCombo(regions);regions.SelectionChanged+=(_,_)=>ResetTarget();
         // Indices 0, 1 and 2 are the 1, 5 and 15 minutes that VisibleSamples and Draw read.
         range=new ComboBox{ItemsSource=new[]{"Último minuto","Últimos 5 minutos","Últimos 15 minutos"},SelectedIndex=0,Width=200};StyleCombo(range);range.SelectionChanged+=(_,_)=>Draw();
-        host=new TextBox{Width=220,Padding=new(12),Margin=new(4),ToolTip="Host o IP"};amount=new TextBox{Text="10",Width=70,TextAlignment=TextAlignment.Center,Padding=new(12),Margin=new(4),ToolTip="Sondas: 1 a 20"};
+        host=new TextBox{Width=220,Padding=new(12),Margin=new(4),ToolTip="Host o IP"};probeCount=new TextBox{Text="10",Width=70,TextAlignment=TextAlignment.Center,Padding=new(12),Margin=new(4),ToolTip="Sondas: 1 a 20"};
         timer=new(){Interval=TimeSpan.FromSeconds(new GeneralPreferences().ProbeSeconds)};
         shade=new Border{Background=Brush("#AA000000"),Visibility=Visibility.Collapsed};drawer=new Border{Width=620,HorizontalAlignment=HorizontalAlignment.Right,Background=Brush("#111317"),Visibility=Visibility.Collapsed,Padding=new(28)};
         monitor=new();scanner=new();games=new();tools=new();
@@ -74,7 +74,7 @@ public sealed class NetworkAnalyzerView : Grid {
         var options=new StackPanel{Orientation=Orientation.Horizontal};
         row.Children.Add(options);
         var targets=new[]{("Internet","internet"),("Puerta de enlace","gateway"),("Amazon AWS","aws")};
-	        foreach(var item in targets){var button=Button(item.Item1);options.Children.Add(button);button.Click+=(_,_)=>{target=item.Item2;ResetTarget();};}
+	        foreach(var (label,key) in targets){var button=Button(label);options.Children.Add(button);button.Click+=(_,_)=>{target=key;ResetTarget();};}
         options.Children.Add(regions);
         regions.Margin=new(10,4,0,4);
         regions.ToolTip="Regiones AWS · endpoint público EC2, TCP 443. No son nodos de ruta Syriren.";
@@ -122,14 +122,14 @@ public sealed class NetworkAnalyzerView : Grid {
         games.Children.Add(Card(output));
 	        // Eight probes feed the median, min, max and jitter shown; ServerHost and ServerPort
 	        // must be set by the host before the button is used.
-	        test.Click+=async(_,_)=>{test.IsEnabled=false;try{var result=await BelraRex.Core.LatencyProbe.MeasureAsync(ServerHost,ServerPort,8,lifetime.Token);output.Text=$"{ServerHost}:{ServerPort}\n\nTCP: {result.MedianMs:0.0} ms · {result.Received}/{result.Sent} respuestas\nMínimo {result.MinMs:0.0} ms · Máximo {result.MaxMs:0.0} ms\nFluctuación {result.JitterMs:0.0} ms";}catch(Exception ex){output.Text=ex.Message;}finally{test.IsEnabled=true;}};
+	        test.Click+=async(_,_)=>{test.IsEnabled=false;try{var result=await LatencyProbe.MeasureAsync(ServerHost,ServerPort,8,lifetime.Token);output.Text=$"{ServerHost}:{ServerPort}\n\nTCP: {result.MedianMs:0.0} ms · {result.Received}/{result.Sent} respuestas\nMínimo {result.MinMs:0.0} ms · Máximo {result.MaxMs:0.0} ms\nFluctuación {result.JitterMs:0.0} ms";}catch(Exception ex){output.Text=ex.Message;}finally{test.IsEnabled=true;}};
     }
 
     void BuildTools(){
         var row=new StackPanel{Orientation=Orientation.Horizontal};
         row.Children.Add(Text("Elige tu prueba",17));
         foreach(var name in new[]{"MTR","Ping","TCPing"}){var button=Button(name);row.Children.Add(button);button.Click+=(_,_)=>{testMode=name;toolSummary.Text="Prueba seleccionada: "+name;};}
-        row.Children.Add(host);row.Children.Add(amount);
+        row.Children.Add(host);row.Children.Add(probeCount);
         var run=Button("Iniciar ▶");row.Children.Add(run);run.Click+=async(_,_)=>await RunTools(run);
         tools.Children.Add(Card(row));
         adapterLabel.Margin=new(0,5,0,5);
@@ -192,13 +192,13 @@ public sealed class NetworkAnalyzerView : Grid {
         var run=Button("Iniciar prueba de 30 segundos");
         var cancel=Button("Cancelar");var save=Button("Guardar evidencia");save.IsEnabled=stabilityReport is not null;cancel.IsEnabled=false;
         buttons.Children.Add(run);buttons.Children.Add(cancel);buttons.Children.Add(save);panel.Children.Add(buttons);
-        var output=Text(stabilityReport is null?"Sin prueba todavía.":BelraRex.Performance.StabilityTest.Describe(stabilityReport),14);panel.Children.Add(output);
+        var output=Text(stabilityReport is null?"Sin prueba todavía.":StabilityTest.Describe(stabilityReport),14);panel.Children.Add(output);
         CancellationTokenSource? cancellation=null;
         cancel.Click+=(_,_)=>cancellation?.Cancel();
         // The linked source ends the run when either Cancel is pressed or the window closes. A
         // canceled or failed run keeps the previous completed report, so Save stays enabled only
         // if an earlier full run exists.
-        run.Click+=async(_,_)=>{run.IsEnabled=false;cancel.IsEnabled=true;save.IsEnabled=false;cancellation=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);try{var result=await BelraRex.Performance.StabilityTest.Run(ServerHost,ServerPort,new Progress<BelraRex.Performance.StabilityTest.Report>(report=>output.Text=BelraRex.Performance.StabilityTest.Describe(report)),cancellation.Token);stabilityReport=result;output.Text="Prueba completada\n"+BelraRex.Performance.StabilityTest.Describe(stabilityReport);save.IsEnabled=true;AddEvent("Prueba de estabilidad de 30 segundos completada");}catch(OperationCanceledException){output.Text="Prueba cancelada; no se certifica una medición completa de 30 segundos.";save.IsEnabled=stabilityReport is not null;}catch(Exception ex){output.Text="No se completó: "+ex.Message;save.IsEnabled=stabilityReport is not null;}finally{cancellation.Dispose();cancellation=null;run.IsEnabled=true;cancel.IsEnabled=false;}};
+        run.Click+=async(_,_)=>{run.IsEnabled=false;cancel.IsEnabled=true;save.IsEnabled=false;cancellation=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);try{stabilityReport=await StabilityTest.Run(ServerHost,ServerPort,new Progress<StabilityTest.Report>(report=>output.Text=StabilityTest.Describe(report)),cancellation.Token);output.Text="Prueba completada\n"+StabilityTest.Describe(stabilityReport);save.IsEnabled=true;AddEvent("Prueba de estabilidad de 30 segundos completada");}catch(OperationCanceledException){output.Text="Prueba cancelada; no se certifica una medición completa de 30 segundos.";save.IsEnabled=stabilityReport is not null;}catch(Exception ex){output.Text="No se completó: "+ex.Message;save.IsEnabled=stabilityReport is not null;}finally{cancellation.Dispose();cancellation=null;run.IsEnabled=true;cancel.IsEnabled=false;}};
         save.Click+=(_,_)=>SaveStability();
         games.Children.Add(Card(panel));
     }
@@ -226,23 +226,23 @@ public sealed class NetworkAnalyzerView : Grid {
             double? first=null,second=null;
             destination=Destination();
             if(target=="internet"){
-	                var results=await Task.WhenAll(BelraRex.Performance.NetworkTests.Ping("8.8.8.8",lifetime.Token),
-	                    BelraRex.Performance.NetworkTests.Ping("1.1.1.1",lifetime.Token));
+	                var results=await Task.WhenAll(NetworkTests.Ping("8.8.8.8",lifetime.Token),
+	                    NetworkTests.Ping("1.1.1.1",lifetime.Token));
                 (first,second)=(results[0],results[1]);
             }else if(target=="gateway"){
-                var gateway=Gateway();first=gateway==null?null:await BelraRex.Performance.NetworkTests.Ping(gateway,lifetime.Token);
+                var gateway=Gateway();first=gateway==null?null:await NetworkTests.Ping(gateway,lifetime.Token);
             }else{
                 // AWS is probed with a single TCP connect to port 443, so MedianMs here is just
                 // that one measurement.
-                first=(await BelraRex.Core.LatencyProbe.MeasureAsync(((AwsRegion)regions.SelectedItem).Host,443,1,lifetime.Token)).MedianMs;
+                first=(await LatencyProbe.MeasureAsync(((AwsRegion)regions.SelectedItem).Host,443,1,lifetime.Token)).MedianMs;
             }
             // The probe awaited while the user may have switched target or region; a result
             // measured for the old destination is dropped so it never lands in the new
             // destination's sample list.
             if(destination!=Destination())return;
-            var previousSample=samples.LastOrDefault();
+            var previousSample=Samples.LastOrDefault();
 	            var previous=previousSample?.First;
-	            samples.Add(new(DateTime.Now,first,second));
+	            Samples.Add(new(DateTime.Now,first,second));
 	            if(first==null)AddEvent("Sonda sin respuesta: "+destination);
 	            else if(previous!=null&&first.Value>previous.Value+20)AddEvent($"Pico detectado ({first:0} ms)");
 	            Draw();
@@ -253,7 +253,7 @@ public sealed class NetworkAnalyzerView : Grid {
         // Range index 1 is 5 minutes, 2 is 15 minutes, anything else 1 minute. Draw repeats this
         // mapping for the axis, so both must change together.
         var minutes=range.SelectedIndex==1?5:range.SelectedIndex==2?15:1;
-        return samples.Where(s=>s.Time>=DateTime.Now.AddMinutes(-minutes)).ToList();
+        return Samples.Where(s=>s.Time>=DateTime.Now.AddMinutes(-minutes)).ToList();
     }
 
 	    void Draw(){
@@ -263,7 +263,7 @@ public sealed class NetworkAnalyzerView : Grid {
 	        var width=chart.ActualWidth;if(width<100)return;
 	        const double left=40,top=32,bottom=245;var right=width-12;
         var visible=VisibleSamples();
-        var latest=visible.Where(s=>s.First.HasValue).Select(s=>s.First!.Value).ToList();
+        var answered=visible.Where(s=>s.First.HasValue).Select(s=>s.First!.Value).ToList();
         var values=visible.SelectMany(s=>new[]{s.First,s.Second}).Where(v=>v.HasValue).Select(v=>v!.Value).ToList();
         // The axis top is rounded up to a multiple of 20 with a floor of 20. A peak of 47 ms gives
         // 60, so gridlines read 60, 45, 30, 15, 0.
@@ -290,19 +290,19 @@ public sealed class NetworkAnalyzerView : Grid {
 	            // must follow bottom if it moves.
 	            chart.Children.Add(new Line{X1=x,Y1=241,X2=x+2,Y2=241,Stroke=Brush(sample.First==null?"#D99849":"#35C6AC"),StrokeThickness=4});
 	        }
-	        if(latest.Count==0){health.Text="Sin respuesta / sin muestras";metrics.Text="Latencia             —\n\nPicos                 —\n\nFluctuación          —\n\nSondas sin respuesta —\n\nConteo de fallos      —";return;}
+	        if(answered.Count==0){health.Text="Sin respuesta / sin muestras";metrics.Text="Latencia             —\n\nPicos                 —\n\nFluctuación          —\n\nSondas sin respuesta —\n\nConteo de fallos      —";return;}
         // Jitter is the mean absolute difference between consecutive answered samples of the first
         // series. Values 30, 50, 40 give (20 + 10) / 2 = 15 ms. A single sample gives 0.
-        double jitter=latest.Count>1?latest.Zip(latest.Skip(1),(a,b)=>Math.Abs(b-a)).Average():0;
+        double jitter=answered.Count>1?answered.Zip(answered.Skip(1),(a,b)=>Math.Abs(b-a)).Average():0;
         // Lost counts visible samples whose first series has no value; a timeout only on the
         // second series is not counted.
-        int lost=visible.Count-latest.Count;
-        int spikes=latest.Zip(latest.Skip(1),(a,b)=>b>a+20?1:0).Sum();
+        int lost=visible.Count-answered.Count;
+        int spikes=answered.Zip(answered.Skip(1),(a,b)=>b>a+20?1:0).Sum();
         // Any lost probe or jitter above 20 ms reads as unstable, but the colour only reflects
         // lost probes, so high jitter alone shows the unstable text in the stable colour.
         health.Text=lost>0||jitter>20?"♥ Inestable":"♥ Estable";health.Foreground=Brush(lost>0?"#D9B64E":"#36D5C1");
-        metrics.Text=$"Latencia                 {latest.Last():0} ms\n\nPicos                     {spikes}\n\nFluctuación              {jitter:0.0} ms\n\nSondas sin respuesta     {100.0*lost/Math.Max(1,visible.Count):0}%\n\nConteo de fallos          {lost}";
-        summary.Text=$"Prom. {latest.Average():0} ms    Mín. {latest.Min():0} ms    Máx. {latest.Max():0} ms\n\n● Latencia     ▰ Sonda respondida     ▰ Sonda sin respuesta";
+        metrics.Text=$"Latencia                 {answered.Last():0} ms\n\nPicos                     {spikes}\n\nFluctuación              {jitter:0.0} ms\n\nSondas sin respuesta     {100.0*lost/Math.Max(1,visible.Count):0}%\n\nConteo de fallos          {lost}";
+        summary.Text=$"Prom. {answered.Average():0} ms    Mín. {answered.Min():0} ms    Máx. {answered.Max():0} ms\n\n● Latencia     ▰ Sonda respondida     ▰ Sonda sin respuesta";
     }
 
 	    void Plot(IReadOnlyList<Sample> source,Func<Sample,double?> select,string color,DateTime start,DateTime end,double left,double right,double top,double bottom,double ceiling){
@@ -332,8 +332,8 @@ public sealed class NetworkAnalyzerView : Grid {
 
     void OpenLogs(){
         var panel=new StackPanel();
-        var current=samples.Where(s=>s.First.HasValue).Select(s=>s.First!.Value).ToList();
-        var summaryText=current.Count>0?$"Ping más alto   {current.Max():0.0} ms\nPing más bajo   {current.Min():0.0} ms\nPing promedio   {current.Average():0.0} ms":"Sin mediciones";
+        var answered=Samples.Where(s=>s.First.HasValue).Select(s=>s.First!.Value).ToList();
+        var summaryText=answered.Count>0?$"Ping más alto   {answered.Max():0.0} ms\nPing más bajo   {answered.Min():0.0} ms\nPing promedio   {answered.Average():0.0} ms":"Sin mediciones";
         var session=new StackPanel();session.Children.Add(Text("Datos de sesión",18));
         var block=Text($"Iniciado {began:dd/MM/yyyy HH:mm:ss}    Servidor {Destination()}",14);block.Margin=new(0,22,0,18);session.Children.Add(block);
         var grid=new Grid();grid.ColumnDefinitions.Add(new());grid.ColumnDefinitions.Add(new(){Width=new(16)});grid.ColumnDefinitions.Add(new());
@@ -369,7 +369,7 @@ public sealed class NetworkAnalyzerView : Grid {
     async Task RunTools(Button button){
         // The probe count must be 1 to 20 so a run stays short and the percentage below never
         // divides by zero.
-        if(!int.TryParse(amount.Text,out var count)||count is<1 or>20){toolOutput.Text="Cantidad permitida: 1 a 20 sondas.";return;}
+        if(!int.TryParse(probeCount.Text,out var count)||count is<1 or>20){toolOutput.Text="Cantidad permitida: 1 a 20 sondas.";return;}
         var destination=host.Text.Trim();
         // 253 characters is the longest DNS name. CheckHostName rejects URLs, paths and query
         // strings, leaving a bare host name or IP literal.
@@ -379,20 +379,19 @@ public sealed class NetworkAnalyzerView : Grid {
             toolSummary.Text="Midiendo "+testMode+"…";
             if(testMode=="MTR")
             {
-	                var trace=await BelraRex.Performance.NetworkTests.Trace(destination,new Progress<string>(s=>toolOutput.Text=s),lifetime.Token);
-                toolOutput.Text=trace;
+                toolOutput.Text=await NetworkTests.Trace(destination,new Progress<string>(s=>toolOutput.Text=s),lifetime.Token);
                 toolSummary.Text="MTR breve completado";
                 // MTR prints its own trace and summary, so the ping statistics below are skipped.
                 return;
             }
-            var log=new System.Text.StringBuilder();
+            var log=new StringBuilder();
             var values=new List<double>();
             for(int i=0;i<count;i++){
 	                // Probes run one after another, so output grows line by line and there is only
 	                // one probe in flight at a time.
 	                double? ms=testMode=="Ping"
-	                    ?await BelraRex.Performance.NetworkTests.Ping(destination,lifetime.Token)
-	                    :(await BelraRex.Core.LatencyProbe.MeasureAsync(destination,443,1,lifetime.Token)).MedianMs;
+	                    ?await NetworkTests.Ping(destination,lifetime.Token)
+	                    :(await LatencyProbe.MeasureAsync(destination,443,1,lifetime.Token)).MedianMs;
                 if(ms!=null)values.Add(ms.Value);
                 log.AppendLine($"{i+1}. {destination}{(testMode=="TCPing"?":443/tcp":"/icmp")} · {(ms==null?"Sin respuesta":ms.Value.ToString("0.0")+" ms")}");
                 toolOutput.Text=log.ToString();

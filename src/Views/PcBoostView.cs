@@ -48,7 +48,7 @@ public sealed class PcBoostView : ScrollViewer
         var presets = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         DockPanel.SetDock(presets, Dock.Right); header.Children.Add(presets);
         foreach (var name in new[] { "Predeterminado", "Alto rendimiento", "Personalizado" })
-            Action(presets, name, () =>
+            AddAction(presets, name, () =>
             {
                 // Setting Selected raises PropertyChanged, which moves each card's toggle;
                 // "Personalizado" changes nothing and keeps the current choices.
@@ -79,8 +79,8 @@ public sealed class PcBoostView : ScrollViewer
             // This handler stays on the option for the life of the list, which lives as long as
             // the view.
             option.PropertyChanged += (_, _) => toggle.IsChecked = option.Selected; card.Children.Add(toggle);
-            var title2 = Text(option.Title, 16, "#E4EAF3"); title2.FontWeight = FontWeights.SemiBold; title2.TextWrapping = TextWrapping.NoWrap; title2.TextTrimming = TextTrimming.CharacterEllipsis; title2.ToolTip = option.Title;
-            title2.Margin = new Thickness(0, 4, 0, 9); Grid.SetRow(title2, 1); card.Children.Add(title2);
+            var cardTitle = Text(option.Title, 16, "#E4EAF3"); cardTitle.FontWeight = FontWeights.SemiBold; cardTitle.TextWrapping = TextWrapping.NoWrap; cardTitle.TextTrimming = TextTrimming.CharacterEllipsis; cardTitle.ToolTip = option.Title;
+            cardTitle.Margin = new Thickness(0, 4, 0, 9); Grid.SetRow(cardTitle, 1); card.Children.Add(cardTitle);
             // MaxHeight keeps long descriptions inside the fixed 220-pixel card; the full text can
             // be shown in the status line through the details link.
             var desc = Text(option.Description, 14, "#8B9BAE"); desc.MaxHeight = 62; Grid.SetRow(desc, 2); card.Children.Add(desc);
@@ -91,14 +91,14 @@ public sealed class PcBoostView : ScrollViewer
         panel.Children.Add(Text("Unreal Engine no corresponde al motor de MU. Los ajustes avanzados se aplican solo al seleccionarlos.", 13, "#8898AA"));
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal }; panel.Children.Add(actions);
-        Action(actions, "Aplicar ajustes", async () =>
+        AddAction(actions, "Aplicar ajustes", async () =>
         {
             // Only the ids of selected options are sent; options switched off are left out of the
             // set.
             await SystemBoost.Apply(options.Where(o => o.Selected).Select(o => o.Id).ToHashSet(), Executables);
             return "Ajustes aplicados. Vuelve a abrir MU para usar la preferencia gráfica.";
         });
-        Action(actions, "Restaurar anteriores", async () =>
+        AddAction(actions, "Restaurar anteriores", async () =>
         {
             // Applying an empty set is how earlier settings are restored; the options are cleared
             // only after Apply returns, so a failure leaves the toggles as they were.
@@ -152,7 +152,7 @@ public sealed class PcBoostView : ScrollViewer
     /// <summary>
     /// Each action returns the message shown in the status line when it succeeds.
     /// </summary>
-    private void Action(StackPanel parent, string label, Func<Task<string>> action)
+    private void AddAction(StackPanel parent, string label, Func<Task<string>> action)
     {
         var button = new Button { Content = label, Margin = new Thickness(6), Padding = new Thickness(18, 12, 18, 12), Background = Brush("#1B1E24"), Foreground = Brush("#DCE2EB"), BorderBrush = Brush("#42403A") };
         parent.Children.Add(button);

@@ -22,11 +22,11 @@ public sealed class RamBoostView : StackPanel
     private readonly ProgressBar bar;
     private readonly StackPanel exceptions;
     private readonly BoostPreferences preferences;
-    private readonly System.Func<IEnumerable<string>> gamePaths;
+    private readonly Func<IEnumerable<string>> gamePaths;
     private readonly System.Windows.Threading.DispatcherTimer timer;
     private bool cleaning, hadGame;
 
-    public RamBoostView(System.Func<IEnumerable<string>> paths)
+    public RamBoostView(Func<IEnumerable<string>> paths)
     {
         gamePaths = paths;
         preferences = BoostPreferences.Load();
@@ -263,14 +263,14 @@ public sealed class RamBoostView : StackPanel
 
     private void Refresh()
     {
-        var m = MemoryTools.Snapshot();
+        var memory = MemoryTools.Snapshot();
         // The divisor is 2^30. For example, a Total of 17179869184 bytes shows as 16 GB.
         double gib = 1073741824.0;
-        bar.Value = m.Load;
-        usage.Text = $"● Usado {(m.Total - m.Available) / gib:F1} GB       ○ Libre {m.Available / gib:F1} GB                              {m.Total / gib:F0} GB en total";
+        bar.Value = memory.Load;
+        usage.Text = $"● Usado {(memory.Total - memory.Available) / gib:F1} GB       ○ Libre {memory.Available / gib:F1} GB                              {memory.Total / gib:F0} GB en total";
         // The 80% threshold matches the one the pressure routine uses.
-        state.Text = m.Load >= 80 ? "● Presión de memoria" : "● Memoria disponible";
-        state.Foreground = Color(m.Load >= 80 ? "#D5BA64" : "#71C6A3");
+        state.Text = memory.Load >= 80 ? "● Presión de memoria" : "● Memoria disponible";
+        state.Foreground = Color(memory.Load >= 80 ? "#D5BA64" : "#71C6A3");
     }
 
     private void RefreshExceptions()
@@ -304,7 +304,7 @@ public sealed class RamBoostView : StackPanel
         }
     }
 
-    internal static System.Windows.Media.SolidColorBrush Color(string hex) => (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFromString(hex)!;
+    internal static SolidColorBrush Color(string hex) => (SolidColorBrush)new BrushConverter().ConvertFromString(hex)!;
 
     internal static TextBlock Label(string text, double size = 14) => new()
     { Text = text, FontSize = size, Foreground = Color("#E0E7F1"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
