@@ -12,7 +12,7 @@ public partial class App : Application
     /// Held for the whole process lifetime so other launchers started from the same folder see it
     /// as taken; released in OnExit.
     /// </summary>
-    private Mutex? instance;
+    private Mutex? singleInstanceMutex;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -28,8 +28,8 @@ public partial class App : Application
             }
             // The mutex name is derived from the upper-cased full install path, so two separate
             // installations can run side by side while a second start of the same one is refused.
-            var key = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(AppContext.BaseDirectory).ToUpperInvariant())));
-            instance = new Mutex(true, @"Local\SyrirenProjectLauncher-" + key, out var isNew);
+            var installHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(AppContext.BaseDirectory).ToUpperInvariant())));
+            singleInstanceMutex = new Mutex(true, @"Local\SyrirenProjectLauncher-" + installHash, out var isNew);
             if (!isNew) { MessageBox.Show("El launcher de esta instalación ya está abierto.", "Syriren Project"); Shutdown(); return; }
             ShowAccountFlow();
         }
@@ -42,7 +42,8 @@ public partial class App : Application
         // main window exists.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         var apiUrl = LauncherSettings.Load(AppContext.BaseDirectory).AccountsApiUrl;
-        if (new AccountWindow(apiUrl) is not { } login || login.ShowDialog() != true || login.Session is null) { Shutdown(); return; }
+        var login = new AccountWindow(apiUrl);
+        if (login.ShowDialog() != true || login.Session is null) { Shutdown(); return; }
         var goal = "home";
         if (login.Registered) { var welcome = new WelcomeWindow(); welcome.ShowDialog(); goal = welcome.Goal; }
         var main = new MainWindow();
@@ -51,5 +52,5 @@ public partial class App : Application
         MainWindow = main; ShutdownMode = ShutdownMode.OnMainWindowClose; main.Show();
     }
 
-    protected override void OnExit(ExitEventArgs e) { instance?.Dispose(); base.OnExit(e); }
+    protected override void OnExit(ExitEventArgs e) { singleInstanceMutex?.Dispose(); base.OnExit(e); }
 }

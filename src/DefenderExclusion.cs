@@ -21,7 +21,7 @@ public static class DefenderExclusion
         {
             // Refuses to add the exclusion if the folder is a link that could redirect it
             // elsewhere.
-            UpdatePaths.RejectLinks("C:\\SYRIREN PROJECT", "C:\\SYRIREN PROJECT");
+            UpdatePaths.RejectLinks(InstallerLocation.DefaultDirectory, InstallerLocation.DefaultDirectory);
             // The script reports success or failure only through its exit code, which Apply reads
             // after the elevated process ends.
             var script = @"$ErrorActionPreference = 'Stop'; try { Add-MpPreference -ExclusionPath 'C:\SYRIREN PROJECT' -ErrorAction Stop; exit 0 } catch { exit 1 }";

@@ -21,7 +21,7 @@ public static class InstallerLocation
         // existing installation and is left where it is.
         if (File.Exists(Path.Combine(current, "Jugar.exe"))) return false;
         var settingsPath = Path.Combine(current, "launcher.json");
-        if (File.Exists(settingsPath) && JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(settingsPath), LauncherSettings.JsonOptions) is { } downloaded && File.Exists(downloaded.Executable(current, false))) return false;
+        if (File.Exists(settingsPath) && JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(settingsPath), LauncherSettings.JsonOptions) is { } currentSettings && File.Exists(currentSettings.Executable(current, false))) return false;
         if (IsDefaultDirectory(current)) return false;
         OpenDefaultInstallation();
         return true;

@@ -5,16 +5,13 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media;
 using Microsoft.Win32;
 using BelraRex.Account;
 using BelraRex.Core;
 using BelraRex.Performance;
 using BelraRex.Views;
-using WpfButton = System.Windows.Controls.Button;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfColor = System.Windows.Media.Color;
-using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using WpfApplication = System.Windows.Application;
 
 namespace BelraRex;
 
@@ -68,40 +65,39 @@ public partial class MainWindow
             string url = settings.AccountsApiUrl.TrimEnd('/') + "/servers";
             // A null JSON body is treated like an empty array, which falls through to the "Sin
             // subservidores publicados" row.
-            var rows = await http.GetFromJsonAsync<Subserver[]>(url) ?? [];
+            var servers = await http.GetFromJsonAsync<Subserver[]>(url) ?? [];
             // Clearing happens only after the download succeeds, so a slow request leaves the
             // previous list on screen until the new data arrives.
             Subservers.Children.Clear();
-            foreach (var row in rows)
+            foreach (var server in servers)
             {
-                string name = row.Name.Contains("CROSSPLAY", StringComparison.OrdinalIgnoreCase) ? "SERVIDOR CROSSPLAY" : row.Name.Contains("PC ONLY", StringComparison.OrdinalIgnoreCase) ? "SERVIDOR PC" : row.Name;
+                string name = server.Name.Contains("CROSSPLAY", StringComparison.OrdinalIgnoreCase) ? "SERVIDOR CROSSPLAY" : server.Name.Contains("PC ONLY", StringComparison.OrdinalIgnoreCase) ? "SERVIDOR PC" : server.Name;
                 double? ping = null;
                 // Each published port is probed once against ServerHost and the lowest median
                 // wins, e.g. ports answering at 48 ms and 35 ms show 35 ms. A null Ports array is
                 // treated as no ports.
-                foreach (int port in row.Ports ?? [])
+                foreach (int port in server.Ports ?? [])
                 {
                     var result = await LatencyProbe.MeasureAsync(settings.ServerHost, port, 1, CancellationToken.None);
                     if (result.MedianMs is double value) ping = ping.HasValue ? Math.Min(ping.Value, value) : value;
                 }
                 // A TCP answer is shown as available even when the API flag says otherwise; the
                 // text colour below still follows the API flag.
-                string status = ping.HasValue ? $"● Disponible · {ping:0} ms" : row.Available ? "● Disponible · Sin respuesta TCP" : "● No disponible";
-                var text = new System.Windows.Controls.StackPanel();
-                text.Children.Add(new System.Windows.Controls.TextBlock { Text = name, FontSize = 11, Foreground = System.Windows.Media.Brushes.Wheat });
-                text.Children.Add(new System.Windows.Controls.TextBlock { Text = status, FontSize = 11, Foreground = new System.Windows.Media.SolidColorBrush(row.Available ? WpfColor.FromRgb(122, 211, 147) : WpfColor.FromRgb(224, 145, 101)), Margin = new Thickness(0, 4, 0, 0) });
-                var row_layout = new DockPanel();
-                var event_emblem = ServerGameEmblem.Mu();
-                row_layout.Children.Add(event_emblem);
-                row_layout.Children.Add(text);
-                Subservers.Children.Add(new System.Windows.Controls.Border { Child = row_layout, Background = new System.Windows.Media.SolidColorBrush(WpfColor.FromRgb(20, 22, 24)), BorderBrush = new System.Windows.Media.SolidColorBrush(WpfColor.FromRgb(65, 57, 40)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(5), Padding = new Thickness(10), Margin = new Thickness(0, 0, 0, 6) });
+                string status = ping.HasValue ? $"● Disponible · {ping:0} ms" : server.Available ? "● Disponible · Sin respuesta TCP" : "● No disponible";
+                var details = new StackPanel();
+                details.Children.Add(new TextBlock { Text = name, FontSize = 11, Foreground = Brushes.Wheat });
+                details.Children.Add(new TextBlock { Text = status, FontSize = 11, Foreground = new SolidColorBrush(server.Available ? Color.FromRgb(122, 211, 147) : Color.FromRgb(224, 145, 101)), Margin = new Thickness(0, 4, 0, 0) });
+                var rowLayout = new DockPanel();
+                rowLayout.Children.Add(ServerGameEmblem.Mu());
+                rowLayout.Children.Add(details);
+                Subservers.Children.Add(new Border { Child = rowLayout, Background = new SolidColorBrush(Color.FromRgb(20, 22, 24)), BorderBrush = new SolidColorBrush(Color.FromRgb(65, 57, 40)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(5), Padding = new Thickness(10), Margin = new Thickness(0, 0, 0, 6) });
             }
-            if (rows.Length == 0) Subservers.Children.Add(new System.Windows.Controls.TextBlock { Text = "Sin subservidores publicados", Foreground = System.Windows.Media.Brushes.Gray });
+            if (servers.Length == 0) Subservers.Children.Add(new TextBlock { Text = "Sin subservidores publicados", Foreground = Brushes.Gray });
         }
         catch (Exception ex) when (ex is HttpRequestException or JsonException or TaskCanceledException)
         {
             Subservers.Children.Clear();
-            Subservers.Children.Add(new System.Windows.Controls.TextBlock { Text = "Estado de subservidores no disponible", Foreground = System.Windows.Media.Brushes.Gray, FontSize = 11, TextWrapping = TextWrapping.Wrap });
+            Subservers.Children.Add(new TextBlock { Text = "Estado de subservidores no disponible", Foreground = Brushes.Gray, FontSize = 11, TextWrapping = TextWrapping.Wrap });
         }
         finally { directoryBusy = false; }
     }
@@ -111,7 +107,7 @@ public partial class MainWindow
     private void ConnectCounterStrike(object sender, RoutedEventArgs e)
     {
         try { Process.Start(new ProcessStartInfo($"steam://connect/{settings.ServerHost}:27015") { UseShellExecute = true }); }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { System.Windows.MessageBox.Show(this, "Necesitas Steam y Counter-Strike instalados para conectar desde este botón.", "Syriren Project"); }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { MessageBox.Show(this, "Necesitas Steam y Counter-Strike instalados para conectar desde este botón.", "Syriren Project"); }
     }
 
     /// <summary>
@@ -125,12 +121,12 @@ public partial class MainWindow
         try
         {
             var result = await CounterStrikeQuery.Read(settings.ServerHost, 27015, CancellationToken.None);
-            string sidebar = result is null ? "Sin respuesta A2S" : $"Disponible · {result.Milliseconds:0} ms";
-            CounterStrikeStatus.Text = result is null ? sidebar : sidebar + "\n" + result.Name;
+            string summary = result is null ? "Sin respuesta A2S" : $"Disponible · {result.Milliseconds:0} ms";
+            CounterStrikeStatus.Text = result is null ? summary : summary + "\n" + result.Name;
             counterStrikeSidebar.Inlines.Clear();
-            counterStrikeSidebar.Inlines.Add(new System.Windows.Documents.Run("COUNTER-STRIKE 1.6") { Foreground = System.Windows.Media.Brushes.Wheat });
-            counterStrikeSidebar.Inlines.Add(new System.Windows.Documents.LineBreak());
-            counterStrikeSidebar.Inlines.Add(new System.Windows.Documents.Run("● " + sidebar) { Foreground = result is null ? System.Windows.Media.Brushes.SandyBrown : System.Windows.Media.Brushes.LightGreen });
+            counterStrikeSidebar.Inlines.Add(new Run("COUNTER-STRIKE 1.6") { Foreground = Brushes.Wheat });
+            counterStrikeSidebar.Inlines.Add(new LineBreak());
+            counterStrikeSidebar.Inlines.Add(new Run("● " + summary) { Foreground = result is null ? Brushes.SandyBrown : Brushes.LightGreen });
             // The sidebar TextBlock is a single field instance, so it is inserted only while it
             // has no parent; adding it to a second parent would throw.
             if (counterStrikeSidebar.Parent is null && Subservers.Parent is StackPanel directory)
@@ -140,7 +136,7 @@ public partial class MainWindow
                 sidebarRow.Children.Add(counterStrikeSidebar);
                 // Index 1 places the row directly after the "SERVIDORES" heading and before the
                 // sub-server list.
-                directory.Children.Insert(1, new System.Windows.Controls.Border { Child = sidebarRow, Padding = new Thickness(10), Margin = new Thickness(0, 0, 0, 12), Background = new System.Windows.Media.SolidColorBrush(WpfColor.FromRgb(20, 22, 24)), CornerRadius = new CornerRadius(5) });
+                directory.Children.Insert(1, new Border { Child = sidebarRow, Padding = new Thickness(10), Margin = new Thickness(0, 0, 0, 12), Background = new SolidColorBrush(Color.FromRgb(20, 22, 24)), CornerRadius = new CornerRadius(5) });
             }
         }
         finally { queryingCounterStrike = false; }
@@ -173,7 +169,7 @@ public partial class MainWindow
     /// </summary>
     private void SelectProfile(object sender, RoutedEventArgs e)
     {
-        performanceProfile = ((WpfButton)sender).Tag.ToString() ?? "Equilibrado";
+        performanceProfile = ((Button)sender).Tag.ToString() ?? "Equilibrado";
         ShadowsOption.IsChecked = performanceProfile != "Rendimiento";
         EffectsOption.IsChecked = performanceProfile != "Rendimiento";
         WeatherOption.IsChecked = performanceProfile == "Calidad";
@@ -276,7 +272,7 @@ public partial class MainWindow
         catch (IOException ex) { PerformanceStatus.Text = ex.Message; }
     }
 
-    private void ShowGuide(object sender, RoutedEventArgs e) => new Views.WelcomeWindow { Owner = this }.ShowDialog();
+    private void ShowGuide(object sender, RoutedEventArgs e) => new WelcomeWindow { Owner = this }.ShowDialog();
 
     private void MaximizeWindow(object sender, RoutedEventArgs e) => WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
 
@@ -308,17 +304,17 @@ public partial class MainWindow
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException)
         {
-            System.Windows.MessageBox.Show(this, "No se pudo cerrar la sesión en el servidor. Reintenta con conexión.", "SYRIREN PROJECT");
+            MessageBox.Show(this, "No se pudo cerrar la sesión en el servidor. Reintenta con conexión.", "SYRIREN PROJECT");
             return;
         }
         SessionStorage.Clear();
         // Switching to explicit shutdown stops the app from exiting when this last window closes,
         // so the account flow can open afterwards.
-        WpfApplication.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        Application.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
         // exitRequested bypasses close-to-tray in WindowClosing.
         exitRequested = true;
         Close();
-        ((App)WpfApplication.Current).ShowAccountFlow();
+        ((App)Application.Current).ShowAccountFlow();
     }
 
     /// <summary>
@@ -333,7 +329,7 @@ public partial class MainWindow
         double maximum = Math.Max(100, latencyHistory.Max() * 1.2);
         ChartMaximum.Text = $"{maximum:0} ms";
         ChartLegend.Text = $"Prom. {latencyHistory.Average():0.0} ms · Mín. {latencyHistory.Min():0.0} · Máx. {latencyHistory.Max():0.0} · {latencyHistory.Count} muestras TCP · {DateTime.Now:HH:mm:ss}";
-        var points = new System.Windows.Media.PointCollection();
+        var points = new PointCollection();
         int index = 0;
         // Max(1, Count - 1) avoids dividing by zero when only one sample exists; that sample is
         // drawn at x = 0.

@@ -13,9 +13,9 @@ public partial class MainWindow
     /// </summary>
     private void ConfigureGeneralSettings()
     {
-        SettingsDashboard.Configure(general, SaveGeneralSettings, value =>
+        SettingsDashboard.Configure(general, SaveGeneralSettings, enabled =>
         {
-            GeneralPreferences.SetStartup(value, Environment.ProcessPath);
+            GeneralPreferences.SetStartup(enabled, Environment.ProcessPath);
         }, ResetGeneralSettings, () => NavBoost.IsChecked = true, () => NavBoost.IsChecked = true);
         ApplyGeneralWindowSize();
         NetworkWorkbench.SetProbeSeconds(general.ProbeSeconds);
@@ -59,7 +59,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show(this, ex.Message, "SYRIREN PROJECT");
+            MessageBox.Show(this, ex.Message, "SYRIREN PROJECT");
         }
     }
 

@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using BelraRex.Account;
 using BelraRex.Core;
@@ -79,7 +80,7 @@ public partial class MainWindow
     /// "Buscar…" acts as a placeholder; this comparison and EndHeaderSearch must keep the same
     /// literal.
     /// </summary>
-    private void BeginHeaderSearch(object sender, System.Windows.Input.KeyboardFocusChangedEventArgs e)
+    private void BeginHeaderSearch(object sender, KeyboardFocusChangedEventArgs e)
     {
         if (HeaderSearch.Text == "Buscar…")
         {
@@ -87,7 +88,7 @@ public partial class MainWindow
         }
     }
 
-    private void EndHeaderSearch(object sender, System.Windows.Input.KeyboardFocusChangedEventArgs e)
+    private void EndHeaderSearch(object sender, KeyboardFocusChangedEventArgs e)
     {
         if (string.IsNullOrWhiteSpace(HeaderSearch.Text))
         {
@@ -95,9 +96,9 @@ public partial class MainWindow
         }
     }
 
-    private void SearchHeader(object sender, System.Windows.Input.KeyEventArgs e)
+    private void SearchHeader(object sender, KeyEventArgs e)
     {
-        if (e.Key != System.Windows.Input.Key.Enter)
+        if (e.Key != Key.Enter)
         {
             return;
         }
@@ -147,17 +148,17 @@ public partial class MainWindow
     {
         // Relies on the XAML structure Window > Border > Grid; changing that layout breaks this
         // cast.
-        var root = (Grid)((Border)Content).Child;
+        var layoutRoot = (Grid)((Border)Content).Child;
         if (headerOverlay is not null)
         {
-            root.Children.Remove(headerOverlay);
+            layoutRoot.Children.Remove(headerOverlay);
         }
         headerOverlay = new Grid();
         // Spans both columns so the shade covers the sidebar too.
         Grid.SetColumnSpan(headerOverlay, 2);
         var shade = new Border { Background = new SolidColorBrush(Color.FromArgb(170, 0, 0, 0)) };
         headerOverlay.Children.Add(shade);
-        shade.MouseLeftButtonDown += (_, _) => root.Children.Remove(headerOverlay);
+        shade.MouseLeftButtonDown += (_, _) => layoutRoot.Children.Remove(headerOverlay);
         var panel = new DockPanel { Margin = new Thickness(26) };
         var header = new DockPanel();
         var close = new Button { Content = "×", FontSize = 25, Width = 36, Height = 36, Style = (Style)FindResource("HeaderIcon") };
@@ -175,16 +176,16 @@ public partial class MainWindow
         header.Children.Add(new TextBlock { Text = title, FontSize = 21, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center });
         DockPanel.SetDock(header, Dock.Top);
         panel.Children.Add(header);
-        close.Click += (_, _) => root.Children.Remove(headerOverlay);
+        close.Click += (_, _) => layoutRoot.Children.Remove(headerOverlay);
         panel.Children.Add(new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         headerOverlay.Children.Add(new Border
         {
             Width = 590,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+            HorizontalAlignment = HorizontalAlignment.Right,
             Background = new SolidColorBrush(Color.FromRgb(17, 19, 23)),
             Child = panel
         });
-        root.Children.Add(headerOverlay);
+        layoutRoot.Children.Add(headerOverlay);
     }
 
     private static Border HeaderCard(string title, string detail)
@@ -229,7 +230,7 @@ public partial class MainWindow
         // the tier is known to be zero.
         if (profile?.VipTier == 0)
         {
-            var action = new Button { Content = "Suscríbete ahora", Background = new SolidColorBrush(Color.FromRgb(246, 39, 46)), Foreground = Brushes.White, BorderBrush = Brushes.Transparent, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Padding = new Thickness(20, 13, 20, 13) };
+            var action = new Button { Content = "Suscríbete ahora", Background = new SolidColorBrush(Color.FromRgb(246, 39, 46)), Foreground = Brushes.White, BorderBrush = Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Center, Padding = new Thickness(20, 13, 20, 13) };
             action.Click += (_, _) => OpenHelpLink(settings.VipPurchaseUrl);
             stack.Children.Add(action);
         }
@@ -274,14 +275,14 @@ public partial class MainWindow
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(28) });
         // The "?" glyph is a regular character, so it uses Segoe UI; the other icons are MDL2
         // codepoints.
-        var glyph = new TextBlock { Text = icon, FontSize = 22, FontFamily = new System.Windows.Media.FontFamily(icon == "?" ? "Segoe UI" : "Segoe MDL2 Assets"), Foreground = Brushes.White, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        var glyph = new TextBlock { Text = icon, FontSize = 22, FontFamily = new FontFamily(icon == "?" ? "Segoe UI" : "Segoe MDL2 Assets"), Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         grid.Children.Add(new Border { Child = glyph, Width = 36, Height = 38, Background = new SolidColorBrush(Color.FromRgb(28, 33, 41)), CornerRadius = new CornerRadius(4) });
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
         text.Children.Add(new TextBlock { Text = title, FontSize = 15, Foreground = Brushes.White });
         text.Children.Add(new TextBlock { Text = subtitle, FontSize = 14, Foreground = new SolidColorBrush(Color.FromRgb(135, 155, 178)), Margin = new Thickness(0, 7, 0, 0) });
         Grid.SetColumn(text, 1);
         grid.Children.Add(text);
-        var arrow = new TextBlock { Text = external ? "↗" : "›", FontSize = 23, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+        var arrow = new TextBlock { Text = external ? "↗" : "›", FontSize = 23, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right };
         Grid.SetColumn(arrow, 2);
         grid.Children.Add(arrow);
         var button = new Button { Content = grid, Height = 94, Margin = new Thickness(0, 22, 0, 0), Padding = new Thickness(22, 16, 22, 16), Background = new SolidColorBrush(Color.FromRgb(17, 20, 25)), BorderBrush = new SolidColorBrush(Color.FromRgb(50, 59, 71)) };
@@ -297,7 +298,7 @@ public partial class MainWindow
     {
         if (!Uri.TryCreate(address, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps)
         {
-            System.Windows.MessageBox.Show(this, "El enlace no está configurado correctamente.", "SYRIREN PROJECT");
+            MessageBox.Show(this, "El enlace no está configurado correctamente.", "SYRIREN PROJECT");
             return;
         }
         try
@@ -306,7 +307,7 @@ public partial class MainWindow
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
-            System.Windows.MessageBox.Show(this, "No se pudo abrir el navegador.", "SYRIREN PROJECT");
+            MessageBox.Show(this, "No se pudo abrir el navegador.", "SYRIREN PROJECT");
         }
     }
 }

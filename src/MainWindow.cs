@@ -44,7 +44,7 @@ public partial class MainWindow : Window
     private DispatcherTimer? profileTimer;
     private string? networkHost;
     private readonly Queue<string> networkRecords = new();
-    private string root = AppContext.BaseDirectory;
+    private string root;
     private LauncherSettings settings;
     private readonly PlayerPreferences preferences;
     /// <summary>
@@ -52,8 +52,8 @@ public partial class MainWindow : Window
     /// HTTP/2 is requested with fallback to lower versions.
     /// </summary>
     private readonly HttpClient http = new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(20), DefaultRequestVersion = HttpVersion.Version20, DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower };
-    private readonly System.Threading.SemaphoreSlim updateGate = new(1);
-    private System.Threading.CancellationTokenSource? updateCancellation;
+    private readonly SemaphoreSlim updateGate = new(1);
+    private CancellationTokenSource? updateCancellation;
     private bool initialized;
     private bool ready;
     /// <summary>
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
             InstallerLocation.PrepareDefaultInstallation();
             // Root and settings switch to the prepared default folder, so later paths resolve
             // there.
-            root = "C:\\SYRIREN PROJECT";
+            root = InstallerLocation.DefaultDirectory;
             settings = LauncherSettings.Load(root);
             return true;
         }
@@ -134,11 +134,11 @@ public partial class MainWindow : Window
         // Retry and open-another labels stay until an explicit reset, so routine refreshes do not
         // hide a pending retry.
         if (!reset && (Equals(Play.Content, "REINTENTAR") || Equals(Play.Content, "ABRIR OTRO CLIENTE"))) return;
-        bool hasSelection = IsClientInstalled(Classic.IsChecked == true);
+        bool selectedInstalled = IsClientInstalled(Classic.IsChecked == true);
 
         Play.Content = !HasInstalledClient ? "DESCARGAR"
             : !preferences.HasSelectedClient ? "ELEGIR CLIENTE"
-            : hasSelection ? "JUGAR" : "DESCARGAR";
+            : selectedInstalled ? "JUGAR" : "DESCARGAR";
     }
 
     private void Present(TextBlock label, Button action, bool classic)
@@ -194,10 +194,10 @@ public partial class MainWindow : Window
     /// <summary>
     /// Keeps the last 60 entries and shows newest first.
     /// </summary>
-    private void RecordNetwork(LatencyResult value)
+    private void RecordNetwork(LatencyResult result)
     {
         string host = networkHost ?? settings.ServerHost;
-        networkRecords.Enqueue($"{DateTime.Now:HH:mm:ss} · {host} · TCP {value.MedianMs?.ToString("0.0") ?? "—"} ms · jitter {value.JitterMs?.ToString("0.0") ?? "—"} ms · {value.Received}/{value.Sent} respuestas");
+        networkRecords.Enqueue($"{DateTime.Now:HH:mm:ss} · {host} · TCP {result.MedianMs?.ToString("0.0") ?? "—"} ms · jitter {result.JitterMs?.ToString("0.0") ?? "—"} ms · {result.Received}/{result.Sent} respuestas");
         while (networkRecords.Count > 60) networkRecords.Dequeue();
         NetworkHistory.Text = string.Join("\n\n", networkRecords.Reverse());
     }
@@ -238,11 +238,11 @@ public partial class MainWindow : Window
         StartLatencyMonitor();
         await DetectGraphics();
         ShowInstalledClients();
-        // A running client skips updating, because files in use cannot be replaced. Only classic,
-        // or both when both are installed, is refreshed.
+        // A running client skips updating, because files in use cannot be replaced. The installed
+        // client, or both when both are installed, is refreshed.
         if (HasInstalledClient && !UseRunningInstallation())
         {
-            await RefreshUpdates(IsClientInstalled(true), IsClientInstalled(true) && IsClientInstalled(false));
+            await RefreshUpdates(IsClientInstalled(true), HasBothClients);
         }
         else if (!HasInstalledClient)
         {
@@ -262,7 +262,7 @@ public partial class MainWindow : Window
         try
         {
             var gpus = await Task.Run(GpuDetector.Detect);
-            GpuName.Text = gpus.Count == 0 ? "No se pudo identificar la GPU" : string.Join(" / ", gpus.Select(c => c.Name));
+            GpuName.Text = gpus.Count == 0 ? "No se pudo identificar la GPU" : string.Join(" / ", gpus.Select(gpu => gpu.Name));
             GpuMemory.Text = gpus.Count == 0 ? "Selecciona el motor gráfico que prefieras." : gpus[0].MemoryLabel;
         }
         catch (Exception ex) when (ex is COMException or DllNotFoundException or EntryPointNotFoundException)
@@ -326,7 +326,7 @@ public partial class MainWindow : Window
     {
         if (!await updateGate.WaitAsync(0)) return;
         var selected = classic ?? Classic.IsChecked == true;
-        var cancellation = updateCancellation = new System.Threading.CancellationTokenSource();
+        var cancellation = updateCancellation = new CancellationTokenSource();
         var progress = new LatestProgress();
         var poll = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(ProgressRefreshMilliseconds) };
         poll.Tick += (_, _) => { if (progress.Take() is { } latest) ApplyUpdateProgress(latest); };
@@ -336,8 +336,8 @@ public partial class MainWindow : Window
         {
             var service = new UpdateService(http, root, EnsureClientClosed);
             string manifestUrl = settings.ManifestUrl;
-            var text = await Task.Run(() => service.RunAsync(manifestUrl, selected, progress, cancellation.Token, both));
-            ApplyUpdateProgress(new(text, 100));
+            var summary = await Task.Run(() => service.RunAsync(manifestUrl, selected, progress, cancellation.Token, both));
+            ApplyUpdateProgress(new(summary, 100));
             ready = true;
             failedUpdate = null;
             ShowInstalledClients();
@@ -403,7 +403,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show(this, ex.Message, "Syriren Project", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(this, ex.Message, "Syriren Project", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
 
@@ -439,14 +439,14 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show(this, ex.Message, "Syriren Project", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(this, ex.Message, "Syriren Project", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
 
-    private void DragTitle(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void DragTitle(object sender, MouseButtonEventArgs e)
     {
         // Buttons in the title bar keep their clicks instead of starting a window drag.
-        if (e.ChangedButton == System.Windows.Input.MouseButton.Left && e.Source is not System.Windows.Controls.Button)
+        if (e.ChangedButton == MouseButton.Left && e.Source is not Button)
         {
             DragMove();
         }
@@ -504,13 +504,13 @@ public partial class MainWindow : Window
     private void OpenWebsite(object sender, RoutedEventArgs e)
     {
         try { Process.Start(new ProcessStartInfo(settings.WebsiteUrl) { UseShellExecute = true }); }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { System.Windows.MessageBox.Show(this, "No se pudo abrir el navegador.", "Syriren Project", MessageBoxButton.OK, MessageBoxImage.Information); }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { MessageBox.Show(this, "No se pudo abrir el navegador.", "Syriren Project", MessageBoxButton.OK, MessageBoxImage.Information); }
     }
 
     private void StartLatencyMonitor()
     {
         if (latencyCancellation is not null) return;
-        latencyCancellation = new System.Threading.CancellationTokenSource();
+        latencyCancellation = new CancellationTokenSource();
         latencyTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
         latencyTimer.Tick += async (_, _) => await MeasureServer();
         latencyTimer.Start();
@@ -531,7 +531,7 @@ public partial class MainWindow : Window
         try
         {
             // The game server gets 8 probes on its port; the external hosts get 3 probes on 443.
-            var result = await LatencyProbe.MeasureAsync(networkHost ?? settings.ServerHost, networkHost is null ? settings.ServerPort : 443, networkHost is null ? 8 : 3, cancellation.Token);
+            var result = await LatencyProbe.MeasureAsync(networkHost ?? settings.ServerHost, networkHost is null ? settings.ServerPort : 443, networkHost is null ? LatencySamples : 3, cancellation.Token);
             ShowLatency(result);
         }
         catch (OperationCanceledException) { }
@@ -548,7 +548,7 @@ public partial class MainWindow : Window
         // Only game-server results drive the offline alert and sidebar status.
         if (networkHost is null) NotifyServerStatus(result.Received > 0);
         var (label, color) = Classify(result);
-        var brush = new SolidColorBrush((System.Windows.Media.Color)ColorConverter.ConvertFromString(color));
+        var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
         string ping = result.MedianMs is double median ? median.ToString("0") : "—";
         NetPing.Text = ping;
         // Plots every sample when available; otherwise falls back to the median alone.
